@@ -1,0 +1,43 @@
+using ModuleShared;
+
+namespace steamcmdplugin {
+	/// <summary>
+	/// JSON web calls that feed credentials and guard codes to the running download helper.
+	/// </summary>
+	class WebMethods : WebMethodsBase {
+		private readonly IRunningTasksManager taskMgr;
+		private readonly ILogger log;
+		private readonly Steamcmdhelper app;
+
+
+		public WebMethods(IRunningTasksManager taskMgr, ILogger log, Steamcmdhelper app) {
+			this.taskMgr = taskMgr;
+			this.log = log;
+			this.app = app;
+		}
+
+		/// <summary>
+		/// All three calls require the same application update permission as starting an update.
+		/// </summary>
+		[JSONMethod]
+		[RequiresPermissions(new string[] { "Core.AppManagement.UpdateApplication" })]
+		public void SteamUsernamePassword(string username, string password) {
+			// Values are stored as given, without checks for empty or null input.
+			app.Username = username;
+			app.Password = password;
+		}
+
+		[JSONMethod]
+		[RequiresPermissions(new string[] { "Core.AppManagement.UpdateApplication" })]
+		public void SteamGuardCode(string code) {
+			app.SendSteamGuardCode(code);
+		}
+
+		[JSONMethod]
+		[RequiresPermissions(new string[] { "Core.AppManagement.UpdateApplication" })]
+		public void CancelSteamGuard() {
+			app.CancelSteamGuard();
+		}
+
+	}
+}
