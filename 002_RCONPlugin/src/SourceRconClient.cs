@@ -367,7 +367,7 @@ public sealed class SourceRconClient : IRconClient, IDisposable
                 {
                     ExecCommand?.Invoke(this, packet);
                 }
-                else if (packet.Type == SourceRconPacket.PacketType.ResponseOrExecCommand && !Disconnecting)
+                else if (packet.Type == SourceRconPacket.PacketType.Response_Value && !Disconnecting)
                 {
                     Response?.Invoke(this, packet);
                 }
