@@ -37,3 +37,10 @@ public class ConsoleLogger : ILogger
     public void WriteException(Exception ex) => Write("Error", ex.ToString());
     public void WriteExceptionDebug(Exception ex) => Write("Debug", ex.ToString());
 }
+
+public static class LoggerExtensions
+{
+    public static void Debug(this ILogger log, string format, params object[] args) => log.Debug(string.Format(format, args));
+    public static void Info(this ILogger log, string format, params object[] args) => log.Info(string.Format(format, args));
+    public static void Error(this ILogger log, string format, params object[] args) => log.Error(string.Format(format, args));
+}
