@@ -52,10 +52,10 @@ namespace RCONPlugin
         /// <param name="password">the password of the AMP user</param>
         public async Task Connect(System.Net.IPAddress remoteAddress, int port, string password, CancellationToken startupCancelToken, string username = "")
         {
-            // The address text is split at its first '@': the part before it becomes the user name
+            // "username@address" is split at its first '@': the part before it becomes the user name
             // and the part after it must parse as an IP address, so "name@host" logs in as "name".
             Regex regex = new Regex(@"^(.+?)@(.+)$");
-            Match match = regex.Match(remoteAddress.ToString());
+            Match match = regex.Match($"{username}@{remoteAddress}");
 
             // A new source is created on every call. The linked source fires when either the
             // caller's startup token or this internal token is cancelled.
@@ -73,7 +73,7 @@ namespace RCONPlugin
             }
             else
             {
-                // Without an '@' the method returns before any login or socket is set up, and
+                // Without a user name the method returns before any login or socket is set up, and
                 // StartupCheck keeps its previous value.
                 return;
             }

@@ -106,7 +106,7 @@ namespace RCONPlugin
             if (PacketSize < BasePacketSize) {
                 return false;
             }
-            if (PacketSize < data.Length) {
+            if (data.Length < PacketSize + 4) {
                 return false;
             }
             return TryParse(data.Skip(4).ToArray(), out packet);

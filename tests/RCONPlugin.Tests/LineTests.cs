@@ -1,0 +1,94 @@
+using System.Collections.Concurrent;
+using System.Net;
+using System.Net.Sockets;
+using RconPeers;
+using Xunit;
+
+namespace RCONPlugin.Tests;
+
+public class TelnetTests
+{
+    [Fact]
+    public async Task R4_ClientLogsInWithLoginFormatAndExchangesLines()
+    {
+        using var peer = new TelnetPeer(0, "secret") { LoginFormat = "login {0}" };
+        using var client = new TelnetClient { LoginFormat = "login {0}" };
+        using var wrong = new TelnetClient { LoginFormat = "login {0}" };
+        var lines = Net.Bodies(client);
+        var refused = Net.Bodies(wrong);
+        await Task.WhenAll(Net.Connect(client, peer.Port, "secret"), Net.Connect(wrong, peer.Port, "nope"));
+        Assert.True(client.StartupCheck);
+        await client.SendMessage("list");
+        await wrong.SendMessage("list");
+        await Net.Until(() => lines.Count == 2 && refused.Count == 1);
+        Assert.Equal(["Logon successful.", "Executed: list"], lines);
+        Assert.Equal(["Password incorrect, disconnecting."], refused);
+    }
+}
+
+public class WebRconTests
+{
+    [Fact]
+    public async Task R5_ClientConnectsWithPasswordInPathAndExchangesPackets()
+    {
+        using var peer = new WebRconPeer(0, "secret");
+        using var client = new WebRconClient();
+        using var wrong = new WebRconClient();
+        var packets = new ConcurrentQueue<WebRconPacket>();
+        client.DataReceived += (s, p) => packets.Enqueue(p);
+        await Task.WhenAll(Net.Connect(client, peer.Port, "secret"), Net.Connect(wrong, peer.Port, "nope"));
+        Assert.True(client.StartupCheck);
+        Assert.False(wrong.StartupCheck);
+        await client.SendMessage("status");
+        await Net.Until(() => !packets.IsEmpty);
+        var reply = Assert.Single(packets);
+        Assert.Equal(("Executed: status", "Generic"), (reply.Body, reply.Type));
+        wrong.Disconnect();
+    }
+}
+
+public class PanelTests
+{
+    [Fact]
+    public async Task R6_ClientLogsInThroughApiAndStreamsConsole()
+    {
+        using var peer = new PanelPeer(0, "secret", "admin");
+        using var client = new AMPRconClient { SecureMode = false };
+        var entries = Net.Bodies(client);
+        await Net.Connect(client, peer.Port, "secret", "admin");
+        Assert.True(client.Connected);
+        await client.SendMessage("status");
+        await Net.Until(() => !entries.IsEmpty);
+        Assert.Equal(["[admin] Executed: status"], entries);
+
+        using var wrong = new AMPRconClient { SecureMode = false };
+        await Net.Connect(wrong, peer.Port, "nope", "admin");
+        Assert.False(wrong.Connected);
+        // without a user name it does not log in at all
+        using var nameless = new AMPRconClient { SecureMode = false };
+        await Net.Connect(nameless, peer.Port, "secret");
+        Assert.False(nameless.StartupCheck);
+    }
+}
+
+public class UdpLoggerTests
+{
+    [Fact]
+    public async Task R7_LoggerReceivesLogLines()
+    {
+        using var logger = new UDPlogger(IPAddress.Any);
+        Assert.Equal(IPAddress.Loopback, logger.ListeningIP);
+        var lines = new ConcurrentQueue<string>();
+        logger.MessageReceived += (s, line) => lines.Enqueue(line);
+        logger.Listen();
+        using var udp = new UdpClient();
+        var to = new IPEndPoint(IPAddress.Loopback, logger.ListeningPort);
+        byte[] line = [0xFF, 0xFF, 0xFF, 0xFF, .. "RL 12/14/2026 - 02:00:00: Server started\n\0"u8];
+        udp.Send(line, to);
+        await Net.Until(() => lines.Count == 1);
+        // a packet too short for header and trailer gives an empty line
+        udp.Send(line[..6], to);
+        await Net.Until(() => lines.Count == 2);
+        Assert.Equal(["12/14/2026 - 02:00:00: Server started", ""], lines);
+    }
+}
