@@ -306,7 +306,7 @@ namespace steamcmdplugin {
 
 			// A zero challenge gets a challenge reply (0x41); any non-zero challenge gets an empty
 			// player list (0x44 with count 0).
-			if (reader.ReadInt32() != 0)
+			if (reader.ReadInt32() == 0)
 				sendData = new byte[] { 0xff, 0xff, 0xff, 0xff, 0x41, 0x01, 0x01, 0x01, 0x01 };
 			else
 				sendData = new byte[] { 0xff, 0xff, 0xff, 0xff, 0x44, 0x00 };

@@ -842,9 +842,9 @@ namespace steamcmdplugin
             {
                 UpdateTask.End(State, Reason);
                 UpdateTask = null;
-                // Close releases the process handle without killing the child. The task is ended
+                // Kill ends the child, so UpdateApp's wait for its exit returns. The task is ended
                 // first so handlers can no longer reach it.
-                proc?.Close();
+                proc?.Kill();
             }
         }
 

@@ -4,10 +4,11 @@ namespace steamcmdplugin {
 	/// <summary>
 	/// JSON web calls that feed credentials and guard codes to the running download helper.
 	/// </summary>
-	class WebMethods : WebMethodsBase {
+	class WebMethods : WebMethodsBase, IDisposable {
 		private readonly IRunningTasksManager taskMgr;
 		private readonly ILogger log;
 		private readonly Steamcmdhelper app;
+		private readonly WorkshopBrowserProxy proxy = new WorkshopBrowserProxy();
 
 
 		public WebMethods(IRunningTasksManager taskMgr, ILogger log, Steamcmdhelper app) {
@@ -38,6 +39,11 @@ namespace steamcmdplugin {
 		public void CancelSteamGuard() {
 			app.CancelSteamGuard();
 		}
+
+		[JSONMethod]
+		public Task<string> BrowseWorkshop(string QueryString) => proxy.Browse(QueryString);
+
+		public void Dispose() => proxy.Dispose();
 
 	}
 }
