@@ -324,12 +324,12 @@ namespace FileManagerPlugin
                 var list = File.ReadAllLines(excludeFileLocation).ToList();
 
                 // Removing a name deletes only its first occurrence. Excluding a name appends it
-                // every time, so repeated calls can leave duplicate lines.
+                // only when it is not listed yet.
                 if (list.Contains(name) && !Exclude) //Not supposed to exclude, file exists so we remove it
                 {
                     list.Remove(name);
                 } //Otherwise, supposed to exclude, check if it's already excluded
-                else if (Exclude) //And add it if not.
+                else if (Exclude && !list.Contains(name)) //And add it if not.
                 {
                     list.Add(name);
                 }
@@ -633,7 +633,7 @@ namespace FileManagerPlugin
                 "The specified directory does not exist.", Directory);
         }
 
-        [GeneratedRegex("[\\/]")]
+        [GeneratedRegex(@"[\\/]")]
         private static partial Regex ForwardAndBackslashes();
 
         [JSONMethod]
@@ -1309,9 +1309,7 @@ namespace FileManagerPlugin
                 var friendlySize = Utilities.GetFriendlyFileSize(contentLength);
                 _log.Activity($"Began upload of file {realPath} ({friendlySize}, Direct mode)");
                 DateTime uploadStart = DateTime.UtcNow;
-                // OpenWrite does not truncate the file, so a shorter upload leaves any old bytes
-                // beyond the new length in place.
-                using (var fs = file.OpenWrite())
+                using (var fs = file.Create())
                 {
                     Data.BufferedCopyTo(fs);
                 }
