@@ -184,73 +184,73 @@ namespace MinecraftModule
             /// sources: a list of strings versus a dictionary keyed by pack id.
             /// </summary>
             [StringSelectionSource(typeof(MCConfig), nameof(MCConfig.FTBModpackSelectionSource))]
-            [InlineAction(nameof(MinecraftModule), nameof(MinecraftModule.RefreshVersionLists), "Refresh list")]
+            [InlineAction(nameof(MinecraftModule), nameof(WebMethods.RefreshVersionLists), "Refresh list")]
             [WebSetting("FTB Modpack", "Which Feed The Beast modpack to use (If FTB is selected)")]
             public string FTBModpack = "";
 
             [StringSelectionSource(typeof(MCConfig), nameof(MCConfig.NewFTBModpackSelectionSource))]
-            [InlineAction(nameof(MinecraftModule), nameof(MinecraftModule.RefreshVersionLists), "Refresh list")]
+            [InlineAction(nameof(MinecraftModule), nameof(WebMethods.RefreshVersionLists), "Refresh list")]
             [WebSetting("FTB Modpack", "Which Feed The Beast modpack to use (If FTB is selected)")]
             public string FTBModpackNew = "";
 
             [WebSetting("Official Version", "When using the 'specific version' release stream, which version of Minecraft to use. Official server only.")]
             [StringSelectionSource(typeof(MCConfig), nameof(MCConfig.MCVanillaVersionSelectionSource))]
-            [InlineAction(nameof(MinecraftModule), nameof(MinecraftModule.RefreshVersionLists), "Refresh list")]
+            [InlineAction(nameof(MinecraftModule), nameof(WebMethods.RefreshVersionLists), "Refresh list")]
             public string SpecificVersion = "";
 
             [WebSetting("Spigot/CraftBukkit Version", "When using the 'specific version' release stream, which version of the Spigot/CraftBukkit server to compile and install.")]
             [StringSelectionSource(typeof(MCConfig), nameof(MCConfig.SpigotVersionSelectionSource))]
-            [InlineAction(nameof(MinecraftModule), nameof(MinecraftModule.RefreshVersionLists), "Refresh list")]
+            [InlineAction(nameof(MinecraftModule), nameof(WebMethods.RefreshVersionLists), "Refresh list")]
             public string SpecificSpigotVersion = "";
 
             [WebSetting("Forge Version", "Which specific version of the ForgeMod server to download. Consider [supporting the developers](https://www.patreon.com/ForgeDevelopers) on Patreon!")]
             [StringSelectionSource(typeof(MCConfig), nameof(MCConfig.ForgeVersionSelectionSource))]
-            [InlineAction(nameof(MinecraftModule), nameof(MinecraftModule.RefreshVersionLists), "Refresh list")]
+            [InlineAction(nameof(MinecraftModule), nameof(WebMethods.RefreshVersionLists), "Refresh list")]
             public string SpecificForgeVersion = "";
 
             [WebSetting("NeoForge Version", "Which specific version of the NeoForge server to download.")]
             [StringSelectionSource(typeof(MCConfig), nameof(MCConfig.NeoForgeVersionSelectionSource))]
-            [InlineAction(nameof(MinecraftModule), nameof(MinecraftModule.RefreshVersionLists), "Refresh list")]
+            [InlineAction(nameof(MinecraftModule), nameof(WebMethods.RefreshVersionLists), "Refresh list")]
             public string SpecificNeoForgeVersion = "";
 
             [WebSetting("Sponge Version", "When using the 'specific version' release stream, which version of the Sponge server to download.")]
             [StringSelectionSource(typeof(MCConfig), nameof(MCConfig.SpongeVersionSelectionSource))]
-            [InlineAction(nameof(MinecraftModule), nameof(MinecraftModule.RefreshVersionLists), "Refresh list")]
+            [InlineAction(nameof(MinecraftModule), nameof(WebMethods.RefreshVersionLists), "Refresh list")]
             public string SpecificSpongeVersion = "";
 
             [WebSetting("Paper Version", "When using the 'specific version' release stream, which version of the Paper server to download.")]
             [StringSelectionSource(typeof(MCConfig), nameof(MCConfig.PaperVersionSelectionSource))]
-            [InlineAction(nameof(MinecraftModule), nameof(MinecraftModule.RefreshVersionLists), "Refresh list")]
+            [InlineAction(nameof(MinecraftModule), nameof(WebMethods.RefreshVersionLists), "Refresh list")]
             public string SpecificPaperVersion = "";
 
             [WebSetting("Folia Version", "When using the 'specific version' release stream, which version of the Folia server to download.")]
             [StringSelectionSource(typeof(MCConfig), nameof(MCConfig.FoliaVersionSelectionSource))]
-            [InlineAction(nameof(MinecraftModule), nameof(MinecraftModule.RefreshVersionLists), "Refresh list")]
+            [InlineAction(nameof(MinecraftModule), nameof(WebMethods.RefreshVersionLists), "Refresh list")]
             public string SpecificFoliaVersion = "";
 
             [WebSetting("Velocity Version", "When using the 'specific version' release stream, which version of the Velocity server to download.")]
             [StringSelectionSource(typeof(MCConfig), nameof(MCConfig.VelocityVersionSelectionSource))]
-            [InlineAction(nameof(MinecraftModule), nameof(MinecraftModule.RefreshVersionLists), "Refresh list")]
+            [InlineAction(nameof(MinecraftModule), nameof(WebMethods.RefreshVersionLists), "Refresh list")]
             public string SpecificVelocityVersion = "";
 
             [WebSetting("Purpur Version", "When using the 'specific version' release stream, which version of the Purpur server to download.")]
             [StringSelectionSource(typeof(MCConfig), nameof(MCConfig.PurpurVersionSelectionSource))]
-            [InlineAction(nameof(MinecraftModule), nameof(MinecraftModule.RefreshVersionLists), "Refresh list")]
+            [InlineAction(nameof(MinecraftModule), nameof(WebMethods.RefreshVersionLists), "Refresh list")]
             public string SpecificPurpurVersion = "";
 
             [WebSetting("Fabric Minecraft Version", "Which version of Minecraft you want to use Fabric for")]
             [StringSelectionSource(typeof(MCConfig), nameof(MCConfig.FabricMCVersionSelectionSource))]
-            [InlineAction(nameof(MinecraftModule), nameof(MinecraftModule.RefreshVersionLists), "Refresh list")]
+            [InlineAction(nameof(MinecraftModule), nameof(WebMethods.RefreshVersionLists), "Refresh list")]
             public string FabricMCVersion = "";
 
             [WebSetting("Fabric Loader Version", "Which version of the Fabric loader to use.")]
             [StringSelectionSource(typeof(MCConfig), nameof(MCConfig.FabricLoaderVersionSelectionSource))]
-            [InlineAction(nameof(MinecraftModule), nameof(MinecraftModule.RefreshVersionLists), "Refresh list")]
+            [InlineAction(nameof(MinecraftModule), nameof(WebMethods.RefreshVersionLists), "Refresh list")]
             public string FabricLoaderVersion = "";
 
             [WebSetting("Fabric Installer Version", "Which version of the Fabric installer to use.")]
             [StringSelectionSource(typeof(MCConfig), nameof(MCConfig.FabricInstallerVersionSelectionSource))]
-            [InlineAction(nameof(MinecraftModule), nameof(MinecraftModule.RefreshVersionLists), "Refresh list")]
+            [InlineAction(nameof(MinecraftModule), nameof(WebMethods.RefreshVersionLists), "Refresh list")]
             public string FabricInstallerVersion = "";
 
             /// <summary>

@@ -287,7 +287,7 @@ namespace MinecraftModule
 
                 // Writes on every setting change, even unrelated ones, which also re-sorts the
                 // file.
-                SaveMinecraftServerSettings();
+                SaveMinecraftServerSettings(reload: false);
             }
         }
         private void LoadMinecraftServerSettings()
@@ -339,11 +339,11 @@ namespace MinecraftModule
         /// With OverwriteAll false this only normalises and re-writes what is on disk, plus the v6
         /// port.
         /// </summary>
-        public void SaveMinecraftServerSettings(bool OverwriteAll = false)
+        public void SaveMinecraftServerSettings(bool OverwriteAll = false, bool reload = true)
         {
             lock (_minecraftServerSettingsLock)
             {
-                LoadMinecraftServerSettings();
+                if (reload) LoadMinecraftServerSettings();
 
                 if (OverwriteAll)
                 {

@@ -83,7 +83,7 @@ namespace MinecraftModule
 
         private readonly MCConfig config;
         private readonly ILogger log;
-        public const string SpigetServerURI = "https://api.spiget.org/v2/";
+        public static string SpigetServerURI = "https://api.spiget.org/v2/";
         /// <summary>
         /// Shared static client, reused across all calls so sockets are not exhausted.
         /// </summary>
@@ -247,7 +247,7 @@ namespace MinecraftModule
                 int nextExId = -1;
                 // Oldest files first, so for a duplicate id the newest file's name and version
                 // win.
-                foreach (string j in Files.OrderBy(f => f.CreationTime).Select(j => j.Name))
+                foreach (string j in Files.OrderBy(f => f.CreationTime).Select(j => j.FullName))
                 {
                     var basename = Path.GetFileNameWithoutExtension(j);
                     // Matches "{id}-v{version}" with an optional "__{part}" suffix. For example,
