@@ -30,6 +30,8 @@ public class SourceTests
         using var wrong = new SourceRconClient { ConnectWaitDelayMs = 0, LoginWaitDelayMs = 0 };
         await Net.Connect(wrong, port, "nope");
         Assert.False(wrong.StartupCheck);
+        // the server replies before it raises AuthenticationFailure
+        await Net.Until(() => failures > 0);
         Assert.True(failures > 0);
     }
 
