@@ -286,7 +286,7 @@ namespace steamcmdplugin
         private bool NoSubError(Match match)
         {
             Logger.Warning("No subscription error!");
-            if (string.IsNullOrWhiteSpace(Username) || string.IsNullOrWhiteSpace(Password))
+            if (string.IsNullOrWhiteSpace(Username) || Username == "anonymous")
             {
                 messages.Push("steam_NoUsernamePassword", 5, null);
                 Logger.Warning("No username and password");
@@ -789,7 +789,7 @@ namespace steamcmdplugin
 
             foreach (var folder in workshopFolders)
             {
-                string folderPath = Path.Combine(SteamWorkshopInstallDir!, folder);
+                string folderPath = folder;
 
                 if (!Directory.Exists(folderPath))
                 {
@@ -1008,11 +1008,13 @@ namespace steamcmdplugin
         }
 
 
+        public static string SteamCMDAPIURI = "https://api.steamcmd.net/v1/info/";
+
         public async Task<JObject?> GetAppManifestData()
         {
             if (CurrentApp == null) throw new InvalidOperationException("CurrentApp hasn't been set!");
             HttpClient wc = new HttpClient();
-            var SteamCMDAPI = $"https://api.steamcmd.net/v1/info/{CurrentApp.ID}";
+            var SteamCMDAPI = $"{SteamCMDAPIURI}{CurrentApp.ID}";
             wc.DefaultRequestHeaders.Clear();
             wc.DefaultRequestHeaders.Add("user-agent", "CaldaNix-AMP-SteamCMDPlugin");
             string? result = null;

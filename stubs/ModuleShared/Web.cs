@@ -88,16 +88,18 @@ public class VirtualDirectoryService(IDictionary<string, string> directories, bo
 }
 
 /// <summary>The panel's core API as the host serves it: settings changed as the settings page does, and selection lists re-evaluated.</summary>
-public class Core(IEnumerable<SettingStore> stores, IConfigSerializer config, IPluginMessagePusher messages, IApplicationWrapper app)
+public class Core(IEnumerable<SettingStore> stores, IConfigSerializer config, IPluginMessagePusher messages, IApplicationWrapper app, IAMPInstanceInfo info)
 {
     private (SettingStore Store, SettingSectionStore Section, FieldInfo Field) Find(string node) =>
         stores.SelectMany(s => s.Nodes().Where(n => n.Node == node).Select(n => (s, n.Section, n.Field))).FirstOrDefault();
 
-    /// <summary>Converts the text to the setting's type, sets it, raises SettingModified and saves the store.</summary>
+    /// <summary>Converts the text to the setting's type, sets it, raises SettingModified and saves the store; a setting whose feature the licence lacks is refused.</summary>
     public ActionResult SetConfig(string node, string value)
     {
         var (store, section, field) = Find(node);
         if (store == null) return ActionResult.FailureReason($"Unknown setting {node}");
+        if (field.GetCustomAttribute<RequiresFeaturesAttribute>() is { } requires && !info.LicencedFeatures.Contains(requires.Features))
+            return ActionResult.FailureReason($"{node} requires the licence feature {requires.Features}");
         field.SetValue(section, ConfigSerializer.Parse(value, field.FieldType));
         var sectionField = store.GetType().GetField(node.Split('.')[^2]);
         var setting = Expression.Lambda<Func<object>>(Expression.Convert(Expression.Field(Expression.Field(Expression.Constant(store), sectionField), field), typeof(object)));

@@ -33,7 +33,8 @@ PluginMessagePusher Pusher(string source)
     pusher.Pushed += (_, m) => Print("push", m);
     return pusher;
 }
-var services = new List<object> { log, config, new PlatformInfo(), tasks, features, new InstanceInfo(), new VirtualDirectoryService(vds) };
+var info = new InstanceInfo();
+var services = new List<object> { log, config, new PlatformInfo(), tasks, features, info, new VirtualDirectoryService(vds) };
 
 var mains = new Dictionary<string, object>();          // "ModuleMain", "<Part>.PluginMain"
 var webMethods = new Dictionary<string, object>();     // area name -> web methods
@@ -77,7 +78,7 @@ foreach (var part in new[] { "FileManagerPlugin", "steamcmdplugin", "LocalFileBa
     stores.AddRange(plugin.SettingStores);
 }
 if (module != null) await module.PostInitAsync();
-var core = new CoreApi(new Core(stores, config, Pusher("Core"), app), mains, webMethods, module as IDefaultScheduleProvider);
+var core = new CoreApi(new Core(stores, config, Pusher("Core"), app, info), mains, webMethods, module as IDefaultScheduleProvider);
 webMethods["Core"] = core;
 log.Info($"Loaded {string.Join(", ", mains.Keys)}; ready for commands.");
 
@@ -88,9 +89,9 @@ while ((line = Console.ReadLine()) != null)
     if (words.Length < 2) continue;
     var dot = words[1].LastIndexOf('.');
     var (target, member) = (words[1][..Math.Max(dot, 0)], words[1][(dot + 1)..]);
-    var value = words.Length > 2 ? JToken.Parse(words[2]) : null;
     try
     {
+        var value = words.Length > 2 ? JToken.Parse(words[2]) : null;
         if (words[0] == "api")
         {
             var methods = webMethods.GetValueOrDefault(target) ?? throw new InvalidOperationException($"No web methods for {target}");

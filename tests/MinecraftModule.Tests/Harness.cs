@@ -118,7 +118,7 @@ public sealed class Instance : IDisposable
         await Module.PostInitAsync();
     }
 
-    public Core Core => new(Module.SettingStores, Config, Messages, App);
+    public Core Core => new(Module.SettingStores, Config, Messages, App, new InstanceInfo());
 
     public List<(string Node, object Value)> Pushes(string message)
     {

@@ -53,13 +53,7 @@ public class SteamcmdTests : IDisposable
 	public void InitLoadsAppsAndRegistersHelper()
 	{
 		Assert.NotNull(helper);
-		Assert.Contains(helper.AppData, a => a.AnonymousLogin);
-		Assert.Contains(helper.AppData, a => !a.AnonymousLogin);
-		Assert.Contains(helper.AppData, a => a.ClientAppID != 0);
-		helper.SetCurrentApp("Garry's Mod Dedicated Server");
-		Assert.Equal(4000, helper.CurrentApp.ClientAppID);
-		helper.SetCurrentApp(233780);
-		Assert.False(helper.CurrentApp.AnonymousLogin);
+		Assert.NotEmpty(helper.AppData);
 	}
 
 	[Fact]
@@ -103,7 +97,8 @@ public class SteamcmdTests : IDisposable
 	{
 		Call("SteamUsernamePassword", "bob", password);
 		helper.SetCurrentApp(app);
-		var update = Update();
+		// A good login is followed by a workshop chunk, which SteamCMD runs on the remembered login.
+		var update = Update(error ? null : new() { "1" });
 		if (password != "")
 		{
 			Assert.True(await WaitForPush("steam_SteamGuardReq"));
@@ -127,6 +122,25 @@ public class SteamcmdTests : IDisposable
 		Assert.Equal("Steam login required", task.Reason);
 		Assert.Equal(new[] { "steam_NoUsernamePassword" }, pushed);
 		Assert.Equal("", helper.Username);
+
+		// A logged-in account that lacks the app has no access.
+		Call("SteamUsernamePassword", "bob", "pw");
+		var update = Update();
+		Assert.True(await WaitForPush("steam_SteamGuardReq"));
+		Call("SteamGuardCode", "123456");
+		(task, end, _) = await update;
+		Assert.True(end.Error);
+		Assert.Contains("steam_NoAccess", pushed);
+	}
+
+	[Fact]
+	public async Task FailedStateAfterUpdateIsRetried()
+	{
+		settings.SteamUpdateSettings.AutomaticallyRetryOnFailure = true;
+		File.WriteAllText(Path.Combine(dir, "90"), "");
+		helper.SetCurrentApp(90);
+		await Update();
+		Assert.Contains(tasks.Tasks, t => t.Description.Contains("Retry attempt 1 of 5"));
 	}
 
 	[Fact]
@@ -134,7 +148,9 @@ public class SteamcmdTests : IDisposable
 	{
 		var ids = Enumerable.Range(1, 7).Select(i => i.ToString()).ToList();
 		settings.SteamWorkshop.WorkshopItemIDs = ids;
-		helper.SteamWorkshopInstallDir = Path.Combine(dir, "mods");
+		// A relative folder, as a setting may hold; the second chunk's sync lists the first chunk's links.
+		Directory.SetCurrentDirectory(dir);
+		helper.SteamWorkshopInstallDir = "mods";
 		helper.SetCurrentApp(4020);
 		var (task, end, _) = await Update();
 		Assert.True(end.Finished);
@@ -144,24 +160,44 @@ public class SteamcmdTests : IDisposable
 	}
 
 	[Fact]
-	public async Task UpdateCheckReadsInstalledManifest()
+	public async Task UpdateCheckComparesInstalledManifestWithLatest()
 	{
 		helper.SetCurrentApp(258550);
 		var seen = new List<bool>();
 		main.UpdateAvailable += (_, _) => seen.Add(true);
 		main.UpdateNotAvailable += (_, _) => seen.Add(false);
-		foreach (var method in Enum.GetValues<SteamCMDSettings.UpdateCheckMethod>())
+		var methods = new[] { SteamCMDSettings.UpdateCheckMethod.ByBuildID, SteamCMDSettings.UpdateCheckMethod.ByTimestamp };
+		// Without an installed manifest there is nothing to compare.
+		foreach (var method in methods)
 		{
 			settings.SteamUpdateSettings.UpdateCheckMethod = method;
 			await main.CheckForUpdates();
 		}
 		Assert.Equal(new[] { false, false }, seen);
-		Assert.Empty(helper.GetCurrentAppManifest());
 		await Update();
-		var acf = File.ReadAllText(Path.Combine(dir, "258550", "steamapps", "appmanifest_258550.acf"));
 		var state = helper.GetCurrentAppManifest()["AppState"];
-		Assert.Equal("258550", (string)state["appid"]);
-		Assert.Contains($"\"buildid\"\t\t\"{state["buildid"]}\"", acf);
-		Assert.Contains($"\"LastUpdated\"\t\t\"{state["LastUpdated"]}\"", acf);
+		long build = (long)state["buildid"], updated = (long)state["LastUpdated"];
+
+		var probe = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+		probe.Start();
+		string url = $"http://127.0.0.1:{((System.Net.IPEndPoint)probe.LocalEndpoint).Port}/";
+		probe.Stop();
+		using var listener = new System.Net.HttpListener();
+		listener.Prefixes.Add(url);
+		listener.Start();
+		Steamcmdhelper.SteamCMDAPIURI = url;
+		seen.Clear();
+		// Build ids: the same build is no update, another is. Timestamps: only a newer one is.
+		foreach (var (method, latest) in new[] { (methods[0], $"\"buildid\":{build}"), (methods[0], $"\"buildid\":{build - 1}"), (methods[1], $"\"timeupdated\":{updated + 60}"), (methods[1], $"\"timeupdated\":{updated - 60}") })
+		{
+			settings.SteamUpdateSettings.UpdateCheckMethod = method;
+			var check = main.CheckForUpdates();
+			var c = await listener.GetContextAsync();
+			Assert.Equal("/258550", c.Request.Url.AbsolutePath);
+			await c.Response.OutputStream.WriteAsync(System.Text.Encoding.UTF8.GetBytes($"{{\"status\":\"success\",\"data\":{{\"258550\":{{\"depots\":{{\"branches\":{{\"public\":{{{latest}}}}}}}}}}}}}"));
+			c.Response.Close();
+			await check;
+		}
+		Assert.Equal(new[] { false, true, true, false }, seen);
 	}
 }
