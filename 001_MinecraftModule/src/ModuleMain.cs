@@ -236,11 +236,13 @@ namespace MinecraftModule
                 var pattern = "-Xm[sx]\\d+[mg]\\s?|\\s?-jar .+?\\.jar ?|nogui|java\\s";
                 customOpts = StringExtensions.RegexReplace(customOpts, pattern, "", RegexOptions.IgnoreCase);
                 // Only writing back when the value changed stops the re-raised event from looping
-                // forever. The second pass finds nothing left to strip.
+                // forever. The second pass finds nothing left to strip, pushes the stored value and
+                // syncs the file, so this pass stops here rather than push the unstripped text last.
                 if(customOpts != Settings.Java.CustomOpts)
                 {
                     Settings.Java.CustomOpts = customOpts;
                     Settings.NotifySettingModified(this, new SettingModifiedEventArgs(() => Settings.Java.CustomOpts));
+                    return;
                 }
 
             }
@@ -275,10 +277,11 @@ namespace MinecraftModule
                     {
                         settingValue = settingValue.ToLower();
                     }
-                    else if (e.NewValue?.GetType().IsEnum ?? false)
+                    else if ((e.NewValue?.GetType().IsEnum ?? false) && !e.NewValue.GetType().IsDefined(typeof(WriteAsStringAttribute), false))
                     {
                         // Enums are written as their numeric value, e.g. an enum member with value
-                        // 2 is written as "2", not as its name.
+                        // 2 is written as "2", unless the enum is marked WriteAsString, which keeps
+                        // the member name (e.g. "lz4").
                         settingValue = Convert.ChangeType(e.NewValue, Enum.GetUnderlyingType(e.NewValue.GetType())).ToString();
                     }
 
@@ -287,7 +290,7 @@ namespace MinecraftModule
 
                 // Writes on every setting change, even unrelated ones, which also re-sorts the
                 // file.
-                SaveMinecraftServerSettings(reload: false);
+                SaveMinecraftServerSettings(Reload: false);
             }
         }
         private void LoadMinecraftServerSettings()
@@ -336,14 +339,19 @@ namespace MinecraftModule
         }
 
         /// <summary>
-        /// With OverwriteAll false this only normalises and re-writes what is on disk, plus the v6
-        /// port.
+        /// Writes server.properties. With Reload the file is read first; Game_SettingModified
+        /// passes false so the change it has just made is kept. With OverwriteAll every tagged
+        /// setting is written; without it only what is on disk is normalised and re-written, plus
+        /// the v6 port.
         /// </summary>
-        public void SaveMinecraftServerSettings(bool OverwriteAll = false, bool reload = true)
+        public void SaveMinecraftServerSettings(bool OverwriteAll = false, bool Reload = true)
         {
             lock (_minecraftServerSettingsLock)
             {
-                if (reload) LoadMinecraftServerSettings();
+                if (Reload)
+                {
+                    LoadMinecraftServerSettings();
+                }
 
                 if (OverwriteAll)
                 {
@@ -365,7 +373,7 @@ namespace MinecraftModule
                         {
                             settingValue = kvp.Value.ToString().ToLower();
                         }
-                        else if (kvp.Value.GetType().IsEnum)
+                        else if (kvp.Value.GetType().IsEnum && !kvp.Value.GetType().IsDefined(typeof(WriteAsStringAttribute), false))
                         {
                             settingValue = Convert.ChangeType(kvp.Value, Enum.GetUnderlyingType(kvp.Value.GetType())).ToString();
                         }

@@ -254,19 +254,14 @@ namespace MinecraftModule
                     // "123-v45__core" gives id 123 and version 45.
                     var m = Regex.Match(basename, @"^(.+?)[-_]v(.+?)(__(.+?))?$");
 
-                    if (!m.Success)
+                    // Names that do not match the pattern, or whose id or version is not a number,
+                    // are listed as external plugins.
+                    if (!m.Success || !int.TryParse(m.Groups[1].Value, out var id) || !int.TryParse(m.Groups[2].Value, out var version))
                     {
                         var externalPlugin = new PluginEntry { id = nextExId, PluginFilename = j, name = basename + " (External Plugin)", tag = "Not managed by AMP" };
                         nextExId--;
 
                         this.InstalledPlugins.Add(externalPlugin);
-                        continue;
-                    }
-
-                    // Names that match the pattern but are not numeric are skipped entirely and
-                    // not listed as external plugins either.
-                    if (!int.TryParse(m.Groups[1].Value, out var id) || !int.TryParse(m.Groups[2].Value, out var version))
-                    {
                         continue;
                     }
 
@@ -276,7 +271,7 @@ namespace MinecraftModule
                     if (discoveredPlugins.TryGetValue(id, out PluginEntry found))
                     {
                         p = found;
-                        p.version.id = version;
+                        p.installedVersion = version;
                         p.PluginFilename = j;
                     }
                     else

@@ -46,6 +46,11 @@ namespace MinecraftModule
             var task = tasks.CreateTask("Installing plugin", plugin.name);
             if (!await Utilities.DownloadFileWithProgressAsync(plugin.DownloadURL, plugin.PluginFilename, task))
                 return ActionResult.FailureReason($"Unable to download plugin {plugin.name}.");
+            // Replaces an installed version, deleting its jar unless the download overwrote it.
+            var installed = plugins.InstalledPlugins.Find(p => p.id == id);
+            if (installed != null && Path.GetFileName(installed.PluginFilename) != Path.GetFileName(plugin.PluginFilename))
+                plugins.RemovePlugin(id);
+            plugins.InstalledPlugins.Remove(installed);
             plugins.AddInstalledPlugin(plugin);
             return ActionResult.Success;
         }

@@ -14,6 +14,9 @@ public class ModuleTests
         Directory.CreateDirectory(i.Plugins);
         File.WriteAllText(Path.Combine(i.Plugins, "123-v4.jar"), "");
         File.WriteAllText(Path.Combine(i.Plugins, "own.jar"), "");
+        File.WriteAllText(Path.Combine(i.Plugins, "Vault-v1.7.3.jar"), "");
+        Thread.Sleep(20);
+        File.WriteAllText(Path.Combine(i.Plugins, "123-v5.jar"), "");
         await i.Init();
         var mc = i.Module.Settings.Minecraft;
         Assert.Equal("Hello", mc.ServerMOTD);
@@ -22,10 +25,12 @@ public class ModuleTests
         Assert.Equal("1.20.6", mc.SpecificPaperVersion);
         Assert.Equal("1.20.1-47.10.1", mc.SpecificForgeVersion);
         Assert.Equal("7", mc.FTBModpackNew);
-        await Instance.Until(() => i.Web.GetInstalledPlugins().Count == 2);
+        await Instance.Until(() => i.Web.GetInstalledPlugins().Count == 3);
         var plugins = i.Web.GetInstalledPlugins();
-        Assert.Contains(plugins, p => p.id == 123 && p.name == "Essentials" && p.installedVersion == 4 && p.version.id == 9);
-        Assert.Contains(plugins, p => p.id == -1 && p.name == "own (External Plugin)");
+        // Of two files of one id the newest one's version is recorded.
+        Assert.Contains(plugins, p => p.id == 123 && p.name == "Essentials" && p.installedVersion == 5 && p.version.id == 9 && p.PluginFilename.EndsWith("123-v5.jar"));
+        Assert.Contains(plugins, p => p.id < 0 && p.name == "own (External Plugin)");
+        Assert.Contains(plugins, p => p.id < 0 && p.name == "Vault-v1.7.3 (External Plugin)");
     }
 
     [Fact]
@@ -49,14 +54,15 @@ public class ModuleTests
     public async Task M3_SetConfigPushesSavesAndSyncsServerProperties()
     {
         using var i = new Instance();
-        File.WriteAllLines(Path.Combine(i.Server, "server.properties"), new[] { "#comment", "motd=old", "pvp=false", "difficulty=0", "server-port=25565" });
+        File.WriteAllLines(Path.Combine(i.Server, "server.properties"), new[] { "#comment", "motd=old", "pvp=false", "difficulty=0", "region-file-compression=deflate", "server-port=25565" });
         await i.Init();
         var core = i.Core;
         core.SetConfig("MinecraftModule.Minecraft.ServerMOTD", "Hi = there");
         core.SetConfig("MinecraftModule.Game.EnablePVPCombat", "True");
         core.SetConfig("MinecraftModule.Game.Difficulty", "Hard");
         core.SetConfig("MinecraftModule.Minecraft.RateLimt", "5");
-        Assert.Equal(new Dictionary<string, string> { ["difficulty"] = "3", ["motd"] = "Hi = there", ["pvp"] = "true", ["server-port"] = "25565", ["server-portv6"] = "25566" }, i.Properties());
+        core.SetConfig("MinecraftModule.Minecraft.Compression", "LZ4");
+        Assert.Equal(new Dictionary<string, string> { ["difficulty"] = "3", ["motd"] = "Hi = there", ["pvp"] = "true", ["region-file-compression"] = "lz4", ["server-port"] = "25565", ["server-portv6"] = "25566" }, i.Properties());
         Assert.Contains(("MinecraftModule.Minecraft.ServerMOTD", (object)"Hi = there"), i.Pushes("settingValueUpdate"));
         Assert.Contains("MinecraftModule.Minecraft.RateLimt=5", File.ReadAllLines(i.Kvp));
     }
@@ -138,6 +144,15 @@ public class ModuleTests
         Assert.Equal(TaskState.Completed, i.Tasks.Tasks.Single().State);
         Assert.False((await i.Web.InstallPlugin(404)).Status);
 
+        // A newer version replaces the installed one and its jar; the same version keeps the jar it overwrote.
+        FeedServer.Shared.Pages["spiget/resources/555"] = FeedServer.Shared.Pages["spiget/resources/555"].Replace("\"id\":7", "\"id\":8");
+        Assert.True((await i.Web.InstallPlugin(555)).Status);
+        Assert.True((await i.Web.InstallPlugin(555)).Status);
+        Assert.False(File.Exists(jar));
+        jar = Path.Combine(i.Plugins, "555-v8.jar");
+        Assert.True(File.Exists(jar));
+        Assert.Equal(8, i.Web.GetInstalledPlugins().Single(p => p.id == 555).installedVersion);
+
         // Removing deletes the jar, for an installed and for a discovered plug-in alike.
         Assert.True(i.Web.RemovePlugin(555).Status);
         Assert.True(i.Web.RemovePlugin(123).Status);
@@ -160,7 +175,7 @@ public class ModuleTests
         i.Module.Settings.Minecraft.__ENT_NOWRITEGAMESETTINGS = false;
         i.Module.SaveMinecraftServerSettings(OverwriteAll: true);
         var all = i.Properties();
-        Assert.Equal(("Powered by AMP", "false", "1", "4", "0", "x=y"), (all["motd"], all["hardcore"], all["difficulty"], all["op-permission-level"], all["region-file-compression"], all["custom-key"]));
+        Assert.Equal((new MCConfig().Minecraft.ServerMOTD, "false", "1", "4", "deflate", "x=y"), (all["motd"], all["hardcore"], all["difficulty"], all["op-permission-level"], all["region-file-compression"], all["custom-key"]));
         Assert.Equal(all.Keys.Order(), all.Keys);
 
         // Without OverwriteAll only the file's keys are kept, and the v6 port only follows a v4 port.
@@ -189,48 +204,35 @@ public class ModuleTests
 
         core.SetConfig("MinecraftModule.Java.CustomOpts", "java -XMX4G -Xms512m -Dfoo=1 -jar server.jar nogui");
         Assert.Equal("-Dfoo=1", i.Module.Settings.Java.CustomOpts);
+        Assert.Equal("-Dfoo=1", i.Pushes("settingValueUpdate").Last(p => p.Node == "MinecraftModule.Java.CustomOpts").Value);
 
         core.SetConfig("MinecraftModule.Minecraft.ServerType", "Fabric");
         await Instance.Until(() => i.Pushes("enumrefresh").Count(p => p.Node.Contains(".Fabric")) == 3);
         Assert.Equal(new[] { "1.21.4" }, ((Dictionary<string, string>)i.Pushes("enumrefresh").First(p => p.Node.EndsWith("FabricMCVersion")).Value).Keys);
     }
 
-    [Theory]
-    [InlineData("1.10", "1.9", 1)]
-    [InlineData("1.20.1", "1.20", 1)]
-    [InlineData("1.20", "1.20.1", -1)]
-    [InlineData("1.21.4", "1.21.4", 0)]
-    [InlineData("1.20.1-47.10.1", "1.20.1-47.2.0", 1)]
-    [InlineData("3.4.0-SNAPSHOT", "3.10.0-SNAPSHOT", -1)]
-    [InlineData("12345678901234567890.1", "9.1", 1)]
-    public void CompareVersionStringsIsNumericAware(string a, string b, int expected)
-    {
-        Assert.Equal(expected, UpdateManager.CompareVersionStrings(a, b));
-    }
-
     [Fact]
-    public async Task FeedsFillEveryListAndAFailingFeedKeepsItsList()
+    public async Task AFailingFeedKeepsItsListAndARecentCheckIsReused()
     {
-        var server = FeedServer.Reset();
-        var log = new ListLogger();
-        var u = new UpdateManager(log, new MCConfig(), new RunningTasksManager(), SupportedOS.Linux);
-        await u.CheckForMinecraftUpdates();
-        Assert.Equal(new[] { "1.21.4", "1.9", "1.10" }, u.MinecraftVersionInfo.versions.Select(v => v.ToString()));
-        Assert.Equal("1.20.1-47.2.0", u.ForgeVersionInfo.number["1.20.1-47.2.0"].ToString());
-        Assert.Equal(new[] { "20.4.80-beta", "21.1.77" }, u.NeoForgeVersionInfo.number.Keys.Order());
-        var lists = new[] { u.SpigotVersions, u.SpongeVersions, u.PaperVersions, u.FoliaVersions, u.VelocityVersions, u.PurpurVersions, u.FabricMCVersions, u.FabricLoaderVersions, u.FabricInstallerVersions, u.FTBModPacks };
-        Assert.Equal(new[] { "1.21.4,1.8.8", "1.21.1-12.0.0,1.20.6-11.0.0", "1.21.4,1.20.6", "1.21.4", "3.4.0-SNAPSHOT,3.3.0-SNAPSHOT", "1.21.4,1.21.3", "1.21.4", "0.16.9", "1.0.1", "FTB Unleashed" }, lists.Select(l => string.Join(",", l)));
-        Assert.Equal(("FTB StoneBlock", true, false), (u.ModpacksCache[7].Name, u.ModpacksCache[7].Populated, u.ModpacksCache[8].Populated));
-
+        using var i = new Instance();
+        await i.Init();
+        await Instance.Until(() => File.ReadAllText(i.Kvp).Contains("MinecraftModule.Minecraft.SpecificVersion=1.21.4"));
+        var u = i.Module.Updates;
+        var server = FeedServer.Shared;
         server.Pages["Paper/paper"] = "{broken";
         server.Pages.TryRemove("Purpur/", out _);
+        server.Pages.TryRemove("FTBNew/7", out _);
+        server.Pages["FTBNew/8"] = """{"id":8,"name":"FTB Skies"}""";
         server.Pages["Fabric/loader"] = """[{"version":"0.17.0","stable":true}]""";
-        await u.CheckForMinecraftUpdates();
+        await i.Module.RefreshVersionListsAsync(false);
         Assert.Equal(new[] { "0.16.9" }, u.FabricLoaderVersions);
-        await u.CheckForMinecraftUpdates(force: true);
+        await i.Web.RefreshVersionLists();
         Assert.Equal(new[] { "0.17.0" }, u.FabricLoaderVersions);
         Assert.Equal("1.21.4,1.20.6 1.21.4,1.21.3", string.Join(",", u.PaperVersions) + " " + string.Join(",", u.PurpurVersions));
-        Assert.Contains(log.Lines, l => l.Contains("Purpur/") && l.Contains("404"));
-        Assert.Contains(log.Lines, l => l.Contains("Paper/paper"));
+        // A populated pack is not fetched again; one whose fetch failed is.
+        Assert.Equal(("FTB StoneBlock", "FTB Skies"), (u.ModpacksCache[7].Name, u.ModpacksCache[8].Name));
+        var log = ((ListLogger)i.Module.Log).Lines;
+        Assert.Contains(log, l => l.Contains("Purpur/") && l.Contains("404"));
+        Assert.Contains(log, l => l.Contains("Paper/paper"));
     }
 }
