@@ -83,8 +83,7 @@ namespace RCONPlugin
             UriBuilder BaseUri = new UriBuilder(SecureMode ? "https" : "http", remoteAddress.ToString(), port);
             API = new AMPAPI(BaseUri.Uri);
 
-            await Login();
-            StartupCheck = true;
+            StartupCheck = await Login();
         }
 
         /// <summary>

@@ -55,8 +55,15 @@ namespace RCONPlugin
             listening = true;
             while (listening) {
 
-                // Grab the packet
-                UdpReceiveResult data = await listener.ReceiveAsync();
+                // Grab the packet; closing the listener ends the pending receive with an exception,
+                // and Dispose stops listening first, so then Listen ends quietly
+                UdpReceiveResult data;
+                try {
+                    data = await listener.ReceiveAsync();
+                }
+                catch (Exception) when (!listening) {
+                    return;
+                }
                 // Parse the data
                 LogPacket packet = new LogPacket(data.Buffer);
 
@@ -67,13 +74,13 @@ namespace RCONPlugin
             }
         }
         protected virtual void Dispose(bool disposing) {
-            if (!disposed)
+            if (disposed)
                 return;
 
             if (disposing) {
+                listening = false;
                 listener.Close();
                 listener = null;
-                listening = false;
                 ListeningPort = 0;
                 ListeningIP = null;
                 this.MessageReceived = null;

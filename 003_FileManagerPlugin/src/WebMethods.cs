@@ -986,15 +986,15 @@ namespace FileManagerPlugin
         {
             var dir = GetDirectory(TargetDirectory);
             string fullPath = dir.FullName;
-            string file = Source.Segments[Source.Segments.Length - 1];
+            string file = Uri.UnescapeDataString(Source.Segments[Source.Segments.Length - 1]);
             string targetFile = Path.Combine(fullPath, file);
 
             if (!dir.Exists) return ActionResult.FailureReason("The specified directory does not exist.");
             if (File.Exists(targetFile))
                 return ActionResult.FailureReason("A file with this name already exists.");
 
-            // The target is checked after combining, because the last URL segment is joined
-            // straight onto the directory path.
+            // The target is checked after combining, because the last URL segment, unescaped, is
+            // joined straight onto the directory path.
             if (!MayAccessFileOrPath(targetFile))
                 return ActionResult.AccessDenied;
 

@@ -74,6 +74,7 @@ public class WebMethodsTests : IDisposable
         Assert.False(l.Single(e => e.Filename == ".backupExclude").IsExcludedFromBackups);
         Assert.Equal("Fv.txt", fm.GetDirectoryListing("__VDS__logs").Single().ToString());
         Assert.Equal("Fx", fm.GetDirectoryListing("sub").Single().ToString());
+        Assert.Equal("Fx", fm.GetDirectoryListing("sub\\").Single().ToString());
     }
 
     [Fact]
@@ -99,6 +100,7 @@ public class WebMethodsTests : IDisposable
         Assert.False(File.Exists(P("w.txt")));
         Assert.True((await fm.WriteFileChunk("w.txt", B64("345"), 2, true)).Status);
         Assert.Equal("12345", R("w.txt"));
+        W("s.txt", "longer old text");
         Assert.True(fm.SetFile(U("s.txt"), Admin, S("direct")));
         Assert.Equal("direct", R("s.txt"));
         Assert.False(fm.SetFile(U("t.txt"), Without("UploadFiles"), S("x")));
@@ -160,6 +162,7 @@ public class WebMethodsTests : IDisposable
     {
         W("sub/e.txt", "e");
         Assert.True(fm.ChangeExclusion("sub", true, true).Status);
+        Assert.True(fm.ChangeExclusion("sub", true, true).Status);
         Assert.True(fm.ChangeExclusion("sub/e.txt", false, true).Status);
         Assert.Equal(new[] { "sub" }, File.ReadAllLines(P(".backupExclude")));
         Assert.True(fm.GetDirectoryListing("sub").Single(l => l.Filename == "e.txt").IsExcludedFromBackups);
@@ -188,12 +191,12 @@ public class WebMethodsTests : IDisposable
             while (await reader.ReadLineAsync() != "") { }
             await stream.WriteAsync(Encoding.ASCII.GetBytes("HTTP/1.1 200 OK\r\nContent-Length: 4\r\nConnection: close\r\n\r\ndata"));
         });
-        var url = new Uri($"http://127.0.0.1:{((IPEndPoint)server.LocalEndpoint).Port}/files/got.txt");
+        var url = new Uri($"http://127.0.0.1:{((IPEndPoint)server.LocalEndpoint).Port}/files/sp%20ace.txt");
         Directory.CreateDirectory(P("dl"));
         Assert.Equal(TaskState.Completed, Wait(fm.DownloadFileFromURL(url, "dl")));
         await serve;
         server.Stop();
-        Assert.Equal("data", R("dl/got.txt"));
+        Assert.Equal("data", R("dl/sp ace.txt"));
         Assert.False(fm.DownloadFileFromURL(url, "dl").Status);
         Assert.False(fm.DownloadFileFromURL(url, "none").Status);
     }
@@ -301,20 +304,5 @@ public class WebMethodsTests : IDisposable
         AmpSession.Current = other;
         Assert.True((await fm.WriteFileChunk("l.txt", B64("2"), 0, true)).Status);
         Assert.Equal("2", R("l.txt"));
-    }
-
-    [Fact]
-    public void MendedExclusionDirectUploadAndBackslashes()
-    {
-        W("e.txt", "e");
-        fm.ChangeExclusion("e.txt", false, true);
-        fm.ChangeExclusion("e.txt", false, true);
-        fm.ChangeExclusion("e.txt", false, false);
-        Assert.False(fm.GetDirectoryListing("").Single(l => l.Filename == "e.txt").IsExcludedFromBackups);
-        W("long.txt", "0123456789");
-        Assert.True(fm.SetFile(U("long.txt"), Admin, S("ab")));
-        Assert.Equal("ab", R("long.txt"));
-        W("sub/in/f.txt", "f");
-        Assert.Equal("Ff.txt", fm.GetDirectoryListing("sub\\in").Single().ToString());
     }
 }

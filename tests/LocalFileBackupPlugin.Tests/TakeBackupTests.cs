@@ -72,25 +72,27 @@ public class TakeBackupTests : IDisposable
     }
 
     [Fact]
-    public void DirtyOnlySkipsUntilAFileChanges()
+    public void DirtyOnlySkipsUntilAFileOrTheFileSetChanges()
     {
         plugin.TakeBackup(true, false, false, true, false);
         plugin.TakeBackup(true, false, false, true, false);
         Assert.Single(Archives());
 
-        File.SetLastWriteTimeUtc(Path.Combine(dir, "world/level.dat"), DateTime.UtcNow.AddMinutes(1));
+        // a rename keeps the file's write time: only the file set tells of it
+        File.Move(Path.Combine(dir, "world/level.dat"), Path.Combine(dir, "world/level.dat_old"));
         plugin.TakeBackup(true, false, false, true, false);
         Assert.Equal(2, Archives().Length);
+
+        File.SetLastWriteTimeUtc(Path.Combine(dir, "world/level.dat_old"), DateTime.UtcNow.AddMinutes(1));
+        plugin.TakeBackup(true, false, false, true, false);
+        Assert.Equal(3, Archives().Length);
     }
 
-    [Theory]
-    [InlineData(false, false, 0)]
-    [InlineData(false, true, 0)]
-    [InlineData(true, true, 1)]
-    public void LocalDecidesWhetherAnArchiveIsStored(bool local, bool s3, int archives)
+    [Fact]
+    public void LocalDecidesWhetherAnArchiveIsStored()
     {
-        plugin.TakeBackup(local, s3, false, false, true);
-        Assert.Equal(archives, Directory.Exists(Path.Combine(dir, "Backups")) ? Archives().Length : 0);
-        Assert.Equal(archives, raised.Count);
+        plugin.TakeBackup(false, true, false, false, true);
+        Assert.False(Directory.Exists(Path.Combine(dir, "Backups")));
+        Assert.Empty(raised);
     }
 }

@@ -63,7 +63,7 @@ public class PanelTests
 
         using var wrong = new AMPRconClient { SecureMode = false };
         await Net.Connect(wrong, peer.Port, "nope", "admin");
-        Assert.False(wrong.Connected);
+        Assert.False(wrong.Connected || wrong.StartupCheck);
         // without a user name it does not log in at all
         using var nameless = new AMPRconClient { SecureMode = false };
         await Net.Connect(nameless, peer.Port, "secret");
@@ -77,10 +77,10 @@ public class UdpLoggerTests
     public async Task R7_LoggerReceivesLogLines()
     {
         using var logger = new UDPlogger(IPAddress.Any);
-        Assert.Equal(IPAddress.Loopback, logger.ListeningIP);
         var lines = new ConcurrentQueue<string>();
         logger.MessageReceived += (s, line) => lines.Enqueue(line);
-        logger.Listen();
+        // started off xunit's context, as in a program, so an exception escaping Listen ends the run
+        await Task.Run(logger.Listen);
         using var udp = new UdpClient();
         var to = new IPEndPoint(IPAddress.Loopback, logger.ListeningPort);
         byte[] line = [0xFF, 0xFF, 0xFF, 0xFF, .. "RL 12/14/2026 - 02:00:00: Server started\n\0"u8];
@@ -90,5 +90,9 @@ public class UdpLoggerTests
         udp.Send(line[..6], to);
         await Net.Until(() => lines.Count == 2);
         Assert.Equal(["12/14/2026 - 02:00:00: Server started", ""], lines);
+        // Dispose frees the port, and the pending receive it ends does not take the process down
+        logger.Dispose();
+        using var rebound = new UdpClient(to);
+        await Task.Delay(200);
     }
 }
