@@ -39,6 +39,7 @@ namespace steamcmdplugin
             public bool Error { get; private set; } = Error;
         }
         private const string AppsFile = "Plugins/steamcmdplugin/apps.json";
+        public static string SteamCMDAPIURI = "https://api.steamcmd.net/v1/info/";
         
         // ReSharper disable StringLiteralTypo
         private readonly Dictionary<SupportedOS, string> SteamCMDDownloadURIs = new()
@@ -605,10 +606,13 @@ namespace steamcmdplugin
                 UpdateProgressChange?.Invoke(this, new(100, false, true));
             }
 
-            // A task still Ready is marked Completed. A task already ended by a handler keeps its
-            // state and reason.
-            UpdateTask?.End((UpdateTask.State == TaskState.Ready) ? TaskState.Completed : UpdateTask.State, UpdateTask.Reason);
-            UpdateTask = null;
+            // A task still Ready ends Completed, or Failed with the result's reason. A task already
+            // ended by a handler keeps its state and reason, and one handed on to a retry is left to it.
+            if (UpdateTask == task)
+            {
+                UpdateTask?.End((UpdateTask.State == TaskState.Ready) ? (res.Status ? TaskState.Completed : TaskState.Failed) : UpdateTask.State, (UpdateTask.State == TaskState.Ready) ? res.Reason : UpdateTask.Reason);
+                UpdateTask = null;
+            }
 
             return res;
         }
@@ -759,10 +763,10 @@ namespace steamcmdplugin
                 Logger.Warning($"Steamcmd update failure - {ExitState}");
                 if (RetryAttempts < settings.SteamUpdateSettings.AutomaticRetryLimit)
                 {
-                    // The retry runs as a separate task, and its RunningTask is returned in place
-                    // of the failed result. The outer UpdateAndInstall still holds UpdateTask, so
-                    // the retry's own UpdateAndInstall sees an update in progress and returns
-                    // without running.
+                    // The failed run's task ends here, so the retry runs as a separate task, and
+                    // its RunningTask is returned in place of the failed result.
+                    UpdateTask?.End(TaskState.Failed, res.Reason);
+                    UpdateTask = null;
                     res = RetryInstallApplication(appName, betaTag, WorkshopItemIDs);
                 }
                 else
@@ -1007,8 +1011,6 @@ namespace steamcmdplugin
             }
         }
 
-
-        public static string SteamCMDAPIURI = "https://api.steamcmd.net/v1/info/";
 
         public async Task<JObject?> GetAppManifestData()
         {

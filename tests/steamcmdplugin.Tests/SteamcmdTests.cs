@@ -136,11 +136,34 @@ public class SteamcmdTests : IDisposable
 	[Fact]
 	public async Task FailedStateAfterUpdateIsRetried()
 	{
-		settings.SteamUpdateSettings.AutomaticallyRetryOnFailure = true;
-		File.WriteAllText(Path.Combine(dir, "90"), "");
+		// A regular file where the install folder should be makes SteamCMD report state 0x606.
+		string blocker = Path.Combine(dir, "90");
+		File.WriteAllText(blocker, "");
 		helper.SetCurrentApp(90);
-		await Update();
-		Assert.Contains(tasks.Tasks, t => t.Description.Contains("Retry attempt 1 of 5"));
+		var (task, end, _) = await Update();
+		Assert.True(end.Error);
+		Assert.Equal((TaskState.Failed, "SteamCMD failed with exit code 8 (WriteToDiskFailure)"), (task.State, task.Reason));
+
+		// Each retry runs SteamCMD again, up to the limit; the last one gives up.
+		settings.SteamUpdateSettings.AutomaticallyRetryOnFailure = true;
+		settings.SteamUpdateSettings.AutomaticRetryLimit = 2;
+		async Task<List<RunningTask>> Run()
+		{
+			lock (tasks.Tasks) tasks.Tasks.Clear();
+			helper.UpdateAndInstallApplication("app");
+			for (int i = 0; i < 500; i++) { lock (tasks.Tasks) if (tasks.Tasks.All(t => t.State != TaskState.Ready)) break; await Task.Delay(20); }
+			lock (tasks.Tasks) return tasks.Tasks.ToList();
+		}
+		var run = await Run();
+		Assert.Equal(new[] { "Updating app", "Updating app (Retry attempt 1 of 2)", "Updating app (Retry attempt 2 of 2)" }, run.Select(t => t.Description));
+		Assert.Equal(new[] { task.Reason, task.Reason, "Retry limit reached" }, run.Select(t => t.Reason));
+		Assert.All(run, t => Assert.Equal(TaskState.Failed, t.State));
+
+		// The count starts again, and a retry that gets through installs the app.
+		tasks.TaskChanged += (_, t) => { if (t.Description.EndsWith("(Retry attempt 1 of 2)") && File.Exists(blocker)) File.Delete(blocker); };
+		run = await Run();
+		Assert.Equal(new[] { TaskState.Failed, TaskState.Completed }, run.Select(t => t.State));
+		Assert.True(File.Exists(Path.Combine(blocker, "steam_appid.txt")));
 	}
 
 	[Fact]
