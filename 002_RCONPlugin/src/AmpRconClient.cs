@@ -57,11 +57,13 @@ namespace RCONPlugin
             Regex regex = new Regex(@"^(.+?)@(.+)$");
             Match match = regex.Match($"{username}@{remoteAddress}");
 
-            // A new source is created on every call. The linked source fires when either the
-            // caller's startup token or this internal token is cancelled.
+            // A new source is created on every call, and the previous ones are disposed. The linked
+            // source fires when either the caller's startup token or this internal token is cancelled.
+            internalCancellationTokenSource?.Dispose();
             internalCancellationTokenSource = new CancellationTokenSource();
             var internalToken = internalCancellationTokenSource.Token;
 
+            combinedTokenSource?.Dispose();
             combinedTokenSource = CancellationTokenSource.CreateLinkedTokenSource(startupCancelToken, internalToken);
             var combinedToken = combinedTokenSource.Token;
 
@@ -124,6 +126,7 @@ namespace RCONPlugin
             if (AMPLogin.Value<bool>("success"))
             {
                 API.LoginToken = AMPLogin.Value<string>("sessionID");
+                WebSocketClient?.Dispose();
                 WebSocketClient = new ClientWebSocket();
                 try
                 {
@@ -141,7 +144,11 @@ namespace RCONPlugin
                     Task.Run(ReceiveFromSocket);
                     return true;
                 }
-                catch { return false; }
+                catch (Exception ex)
+                {
+                    Utilities.DefaultLogger?.Error($"Error connecting to AMP RCON: {ex.Message}");
+                    return false;
+                }
             }
             return false;
         }
@@ -150,17 +157,20 @@ namespace RCONPlugin
         {
             // The loop ends only when the socket leaves Open. After that, RConDisconnected is
             // raised once from here.
+            var Received = new List<byte>();
             while (WebSocketClient.State == System.Net.WebSockets.WebSocketState.Open)
             {
-                // Each read takes up to 65535 bytes. Only a read that ends a message is decoded,
-                // so a message spanning several reads is parsed from its final read alone.
+                // Each read takes up to 65535 bytes. Reads are gathered until one ends the message,
+                // which is then decoded whole.
                 var ResponseBuffer = WebSocket.CreateClientBuffer(65535, 65535);
                 try
                 {
                     var Response = await WebSocketClient.ReceiveAsync(ResponseBuffer, CancellationToken.None);
+                    Received.AddRange(ResponseBuffer.Take(Response.Count));
                     if (Response.EndOfMessage)
                     {
-                        string Message = Encoding.UTF8.GetString(ResponseBuffer.Array, 0, Response.Count);
+                        string Message = Encoding.UTF8.GetString(Received.ToArray());
+                        Received.Clear();
                         if (!string.IsNullOrWhiteSpace(Message))
                         {
                             ProcessMessage(Message);

@@ -46,6 +46,7 @@ namespace RCONPlugin
         // The IPAddress and Port are for the IP/port of the remote BE server, the password is for your BE RCON.
         public async Task Connect(System.Net.IPAddress remoteAddress, int port, string password, CancellationToken startupCancelToken, string username = "")
         {
+            bool acquired = false;
             try
             {
                 // Ensure that the password is defined.
@@ -62,19 +63,29 @@ namespace RCONPlugin
                 Host = remoteAddress ?? throw new ArgumentNullException(nameof(remoteAddress));
                 Port = port;
                 Password = password;
+
+                await ConnectSemaphore.WaitAsync(startupCancelToken);
+                acquired = true;
+
                 // New sources are made on every Connect because Disconnect cancels the internal
-                // one, and a cancelled source cannot be reset.
+                // one, and a cancelled source cannot be reset. They are made once the semaphore is
+                // held, so a waiting Connect leaves the running one's tokens alone.
+                startupTokenSource?.Dispose();
                 startupTokenSource = CancellationTokenSource.CreateLinkedTokenSource(startupCancelToken);
                 startupToken = startupTokenSource.Token;
 
+                // An earlier connection's source is cancelled before its client is closed below, so
+                // its reader ends instead of reconnecting.
+                internalTokenSource?.Cancel();
+                internalTokenSource?.Dispose();
                 internalTokenSource = new CancellationTokenSource();
                 internalToken = internalTokenSource.Token;
 
-                await ConnectSemaphore.WaitAsync(startupToken);
-
                 // Command sequence IDs restart from 0 for each connection.
                 BattlEyePacket.ResetID();
-                // Create a new UDP client.
+                // Create a new UDP client, closing the one an earlier Connect left, which also
+                // ends that connection's reader.
+                client?.Dispose();
                 client = new UdpClient(Host.ToString(), Port);
 
                 Connected = true;
@@ -119,10 +130,10 @@ namespace RCONPlugin
             }
             finally
             {
-                // Released only when held, so a path that never acquired it (bad argument,
-                // cancelled wait) does not push the count past 1, which would throw
-                // SemaphoreFullException.
-                if (ConnectSemaphore.CurrentCount == 0)
+                // Released only when this call holds it, so a path that never acquired it (bad
+                // argument, cancelled wait) neither frees another Connect's hold nor pushes the
+                // count past 1, which would throw SemaphoreFullException.
+                if (acquired)
                 {
                     ConnectSemaphore.Release();
                 }
@@ -142,8 +153,9 @@ namespace RCONPlugin
             {
                 log.Info("BattlEye RCON disconnecting...");
                 Disconnecting = true;
-                // Cancelling first stops the read loop and blocks further sends and logins.
-                internalTokenSource.Cancel();
+                // Cancelling first stops the read loop and blocks further sends and logins. Before
+                // any Connect there is no source to cancel.
+                internalTokenSource?.Cancel();
                 // ReadSocket waits in ReceiveAsync without a token. Closing the client below ends
                 // that wait with ObjectDisposedException, which ReadSocket logs as a warning.
                 Thread.Sleep(1000);
@@ -350,10 +362,12 @@ namespace RCONPlugin
         // Polling for data from the RCON server, like "player x said y"
         private async Task ReadSocket()
         {
+            // The token of the connection this reader was started for; a later Connect cancels it.
+            CancellationToken token = internalToken;
             try
             {
                 // Keeps polling while its connected to the server.
-                while (Connected && !Disconnecting && !startupToken.IsCancellationRequested && !internalToken.IsCancellationRequested)
+                while (Connected && !Disconnecting && !startupToken.IsCancellationRequested && !token.IsCancellationRequested)
                 {
                     try
                     {
@@ -377,7 +391,7 @@ namespace RCONPlugin
                     }
                     catch (SocketException error)
                     {
-                        if (!Disconnecting && !startupToken.IsCancellationRequested && !internalToken.IsCancellationRequested)
+                        if (!Disconnecting && !startupToken.IsCancellationRequested && !token.IsCancellationRequested)
                         {
                             log.Error($"Socket exception: {error.SocketErrorCode}. Retrying...");
                             // Reconnect runs on its own task and starts a new reader, so this loop

@@ -37,6 +37,7 @@ public sealed class SourceRconClient : IRconClient, IDisposable
     private CancellationTokenSource? startupTokenSource = null;
     private CancellationToken startupToken;
     private const int MaxPacketLen = 262144;
+    private static readonly TimeSpan ReplyTimeout = TimeSpan.FromSeconds(10);
     private DateTime lastPacketTime;
 
 
@@ -48,6 +49,7 @@ public sealed class SourceRconClient : IRconClient, IDisposable
 
     public async Task Connect(IPAddress remoteAddress, int port, string password, CancellationToken startupCancelToken, string username = "")
     {
+        bool acquired = false;
         try
         {
             if (Disconnecting)
@@ -68,17 +70,23 @@ public sealed class SourceRconClient : IRconClient, IDisposable
             Port = port;
             Password = password;
 
+            await ConnectSemaphore.WaitAsync(startupCancelToken);
+            acquired = true;
+
+            // The token sources are replaced once the semaphore is taken, so a second concurrent
+            // Connect leaves the fields the running one uses alone; the old ones are disposed.
+            startupTokenSource?.Dispose();
             startupTokenSource = CancellationTokenSource.CreateLinkedTokenSource(startupCancelToken);
             startupToken = startupTokenSource.Token;
+            internalTokenSource?.Dispose();
             internalTokenSource = new CancellationTokenSource();
             internalToken = internalTokenSource.Token;
 
-            // The token sources are replaced before the semaphore is taken, so a second concurrent
-            // Connect overwrites the fields the running one uses.
-            await ConnectSemaphore.WaitAsync(startupToken);
-
             PacketQueue = [];
             log.Debug($"Source RCON connecting to {Host}:{Port}...");
+            // The client of an earlier attempt is closed first; Disconnect leaves it open when it
+            // was no longer connected.
+            client?.Dispose();
             client = new TcpClient();
 
             // Waits ConnectWaitDelayMs before every attempt, which also spaces out the reconnect
@@ -124,10 +132,13 @@ public sealed class SourceRconClient : IRconClient, IDisposable
                 loggedIn = await Login();
             }
 
-            if (!loggedIn && !startupToken.IsCancellationRequested && !internalToken.IsCancellationRequested)
+            if (!loggedIn)
             {
-                log.Warning($"Source RCON failed to login.");
-                _ = Task.Run(Reconnect);
+                if (!startupToken.IsCancellationRequested && !internalToken.IsCancellationRequested)
+                {
+                    log.Warning($"Source RCON failed to login.");
+                    _ = Task.Run(Reconnect);
+                }
                 return;
             }
 
@@ -152,9 +163,9 @@ public sealed class SourceRconClient : IRconClient, IDisposable
         }
         finally
         {
-            // Releases only if held; an exception thrown before WaitAsync leaves the count at 1,
-            // and releasing again would throw SemaphoreFullException.
-            if (ConnectSemaphore.CurrentCount == 0)
+            // Releases only if this call holds it; an exception thrown before or in WaitAsync
+            // must neither free another Connect's hold nor push the count past 1.
+            if (acquired)
             {
                 ConnectSemaphore.Release();
             }
@@ -168,9 +179,8 @@ public sealed class SourceRconClient : IRconClient, IDisposable
         {
             log.Info($"Source RCON disconnecting...");
             Disconnecting = true;
-            // Throws NullReferenceException if Connect never ran; the outer catch logs it, and
-            // StartupCheck is still reset in finally.
-            internalTokenSource!.Cancel();
+            // Before any Connect there is no source to cancel.
+            internalTokenSource?.Cancel();
             // Gives the reader and senders a second to notice the cancelled token before the
             // socket is closed under them.
             Thread.Sleep(1000);
@@ -263,9 +273,9 @@ public sealed class SourceRconClient : IRconClient, IDisposable
                 try
                 {
                     log.Developer($"Source RCON ReadSocket waiting for packet...");
-                    // The length read's byte count is ignored, so a short read leaves the unfilled
-                    // bytes of packetLen at zero.
-                    _ = await stream.ReadAsync(packetLen.AsMemory(0, 4), startupToken);
+                    // Reads until all four length bytes are in; at end of stream the unfilled bytes
+                    // of packetLen stay zero.
+                    _ = await stream.ReadAtLeastAsync(packetLen.AsMemory(0, 4), 4, false, startupToken);
                 }
                 catch (ObjectDisposedException)
                 {
@@ -305,12 +315,14 @@ public sealed class SourceRconClient : IRconClient, IDisposable
                         log.Developer($"Source RCON reading data from packet...");
                         int read = 0;
                         // ReadAsync may return fewer bytes than asked for, so this loops until the
-                        // full body is in; a zero count means end of stream and stops early.
+                        // full body is in; a zero count means end of stream, and the cut-off body
+                        // is dropped so the check below treats it as a closed connection.
                         while (read < len)
                         {
                             int count = await stream.ReadAsync(data.AsMemory(read, len - read), startupToken);
                             if (count == 0)
                             {
+                                data = [];
                                 break;
                             }
                             read += count;
@@ -327,8 +339,7 @@ public sealed class SourceRconClient : IRconClient, IDisposable
                     }
                 }
 
-                // data.Length is the announced length, not the bytes read, so this fires only when
-                // the prefix said zero.
+                // Fires when the prefix said zero or the stream ended before the body was in.
                 if (data.Length == 0)
                 {
                     log.Warning($"Source RCON packet data empty. This typically means the server closed the connection.");
@@ -478,7 +489,7 @@ public sealed class SourceRconClient : IRconClient, IDisposable
             sendAttempts++;
         }
 
-        if (sendAttempts >= 12)
+        if (!loggedIn)
         {
             log.Error((RawString)"Source RCON failed to login before sending message. Not sending...");
             return;
@@ -521,7 +532,7 @@ public sealed class SourceRconClient : IRconClient, IDisposable
                 sendAttempts++;
             }
 
-            if (sendAttempts >= 12)
+            if (!loggedIn)
             {
                 log.Error((RawString)"Source RCON failed to login before sending message. Not sending...");
                 return null;
@@ -536,12 +547,13 @@ public sealed class SourceRconClient : IRconClient, IDisposable
                 // One-shot waiter: it unhooks itself from DataReceived and drops its PacketQueue
                 // entry on the first packet whose ID matches, so a later reply with the same ID is
                 // not delivered twice.
-                EventHandler<SourceRconPacket> handler = (s, e) =>
+                EventHandler<SourceRconPacket>? handler = null;
+                handler = (s, e) =>
                 {
                     if (e.ID == data.ID)
                     {
-                        _ = PacketQueue!.TryRemove(data.ID, out EventHandler<SourceRconPacket>? removed);
-                        DataReceived -= removed;
+                        _ = PacketQueue!.TryRemove(data.ID, out _);
+                        DataReceived -= handler;
                         tcs.TrySetResult(e);
                     }
                 };
@@ -559,9 +571,9 @@ public sealed class SourceRconClient : IRconClient, IDisposable
                 return null;
             }
 
-            // This waits with no timeout; it completes only when a packet with a matching ID
-            // arrives.
-            SourceRconPacket response = await tcs.Task;
+            // Waits for a packet with a matching ID for as long as the stream's read timeout; a
+            // timeout or a Disconnect ends the wait, and the catch below returns null.
+            SourceRconPacket response = await tcs.Task.WaitAsync(ReplyTimeout, internalToken);
             return response;
         }
         catch (OperationCanceledException)
@@ -605,12 +617,13 @@ public sealed class SourceRconClient : IRconClient, IDisposable
 
             // Matches either the request ID or AlternateID, but the entry is always removed under
             // data.ID, since that is the key it was stored with.
-            EventHandler<SourceRconPacket> handler = (s, e) =>
+            EventHandler<SourceRconPacket>? handler = null;
+            handler = (s, e) =>
             {
                 if (e.ID == data.ID || e.ID == AlternateID)
                 {
-                    _ = PacketQueue!.TryRemove(data.ID, out EventHandler<SourceRconPacket>? removed);
-                    DataReceived -= removed;
+                    _ = PacketQueue!.TryRemove(data.ID, out _);
+                    DataReceived -= handler;
                     tcs.TrySetResult(e);
                 }
             };
@@ -619,7 +632,7 @@ public sealed class SourceRconClient : IRconClient, IDisposable
 
             await SendPacket(data);
 
-            SourceRconPacket response = await tcs.Task;
+            SourceRconPacket response = await tcs.Task.WaitAsync(ReplyTimeout, internalToken);
             return response;
         }
         catch (OperationCanceledException)
@@ -674,7 +687,7 @@ public sealed class SourceRconClient : IRconClient, IDisposable
                 SourceRconPacket? loginResponse = await SendMismatchedMessage(loginPacket, -1);
                 // Equal IDs mean the server accepted the password; any other ID, such as -1,
                 // counts as a failed login.
-                return loginResponse!.ID == loginPacket.ID; //Login succeeded if the response ID is the same as the request ID.
+                return loginResponse?.ID == loginPacket.ID; //Login succeeded if the response ID is the same as the request ID.
             }
             catch (InvalidOperationException)
             {

@@ -244,6 +244,8 @@ namespace RCONPlugin
             listening = false;
             tcp.Stop();
             tcp.Dispose();
+            // End the open sessions too, whose threads would otherwise wait for their next packet
+            Sessions.Values.ForEach(s => s.End());
         }
 
         public void Dispose() {
@@ -299,6 +301,7 @@ namespace RCONPlugin
             }
             NetworkStream OriginalStream { get; set; }
             Stream WriteStream { get; set; }
+            readonly object WriteLock = new object();
             TcpClient Client { get; set; }
             public int ClientID { get; private set; }
 
@@ -314,7 +317,10 @@ namespace RCONPlugin
             public void SendPacket(SourceRconPacket Packet) {
                 byte[] bytes = Packet.GetBytes();
                 try {
-                    WriteStream.Write(bytes, 0, bytes.Length);
+                    // Broadcast writes from another thread than the session's replies
+                    lock (WriteLock) {
+                        WriteStream.Write(bytes, 0, bytes.Length);
+                    }
 
                 }
                 catch (Exception e) {

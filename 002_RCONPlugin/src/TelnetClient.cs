@@ -46,6 +46,7 @@ namespace RCONPlugin
             if (this.log == null) { this.log = ModuleShared.Utilities.DefaultLogger; }
         }
         public async Task Connect(IPAddress remoteAddress, int port, string password, CancellationToken startupCancelToken, string username = "") {
+            bool acquired = false;
             try {
                 if (Disconnecting) {
                     log.Error("Telnet is disconnecting, not connecting...");
@@ -58,15 +59,21 @@ namespace RCONPlugin
                 Host = remoteAddress ?? throw new ArgumentNullException(nameof(remoteAddress));
                 Port = port;
                 Password = password;
+
+                //Make sure we only connect once.
+                await ConnectSemaphore.WaitAsync(startupCancelToken);
+                acquired = true;
+
+                //Replace the tokens of the previous connection only once we hold the semaphore.
+                startupTokenSource?.Dispose();
                 startupTokenSource = CancellationTokenSource.CreateLinkedTokenSource(startupCancelToken);
                 startupToken = startupTokenSource.Token;
+                internalTokenSource?.Dispose();
                 internalTokenSource = new CancellationTokenSource();
                 internalToken = internalTokenSource.Token;
 
-                //Make sure we only connect once.
-                await ConnectSemaphore.WaitAsync(startupToken);
-
-                //Create the client
+                //Create the client, closing the one of an earlier attempt.
+                client?.Dispose();
                 client = new TcpClient();
 
                 await Task.Delay(5000, startupToken);
@@ -112,10 +119,12 @@ namespace RCONPlugin
                     Success = await Login();
                 }
 
-                //Check if the login has failed, and retry if so.
-                if (!Success && !startupToken.IsCancellationRequested && !internalToken.IsCancellationRequested) {
-                    log.Warning($"Telnet RCON failed to login.");
-                    _ = Task.Run(Reconnect);
+                //Check if the login has failed, and retry if so unless cancelled.
+                if (!Success) {
+                    if (!startupToken.IsCancellationRequested && !internalToken.IsCancellationRequested) {
+                        log.Warning($"Telnet RCON failed to login.");
+                        _ = Task.Run(Reconnect);
+                    }
                     return;
                 }
 
@@ -132,7 +141,7 @@ namespace RCONPlugin
             }
             finally {
                 //Allow a new connection once we've failed or the connection has been established.
-                if (ConnectSemaphore.CurrentCount == 0) { ConnectSemaphore.Release(); }
+                if (acquired) { ConnectSemaphore.Release(); }
             }
         }
         private async Task WaitForInput() {
@@ -151,7 +160,13 @@ namespace RCONPlugin
                         if (!HasData) { await Task.Delay(250); } else { await Task.Delay(10); }
                         HasData = false;
                         string line = await sr.ReadLineAsync();
-                        if (line == null) { continue; }
+                        //End of stream: the server closed the connection, so reconnect as after a failed read.
+                        if (line == null) {
+                            if (!Disconnecting && !startupToken.IsCancellationRequested && !internalToken.IsCancellationRequested) {
+                                _ = Task.Run(Reconnect);
+                            }
+                            return;
+                        }
                         RConDataReceived?.Invoke(this, new TelnetRconPacket(line));
                         HasData = true;
                     }

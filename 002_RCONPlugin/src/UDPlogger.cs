@@ -55,13 +55,14 @@ namespace RCONPlugin
             listening = true;
             while (listening) {
 
-                // Grab the packet; closing the listener ends the pending receive with an exception,
-                // and Dispose stops listening first, so then Listen ends quietly
+                // Grab the packet; closing the listener (Dispose stops listening first) or a socket
+                // error ends the pending receive with an exception, and then Listen ends quietly
                 UdpReceiveResult data;
                 try {
                     data = await listener.ReceiveAsync();
                 }
-                catch (Exception) when (!listening) {
+                catch (Exception) {
+                    listening = false;
                     return;
                 }
                 // Parse the data

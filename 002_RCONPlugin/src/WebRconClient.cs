@@ -90,10 +90,12 @@ public sealed class WebRconClient : IRconClient, IDisposable
             Password = password;
 
             // Create linked cancellation token source
+            startupTokenSource?.Dispose();
             startupTokenSource = CancellationTokenSource.CreateLinkedTokenSource( startupCancelToken );
             startupToken = startupTokenSource.Token;
             // Each call makes new token sources, so cancellation from an earlier Disconnect does
-            // not carry over into the new connection.
+            // not carry over into the new connection; the earlier ones are disposed.
+            internalTokenSource?.Dispose();
             internalTokenSource = new CancellationTokenSource();
             internalToken = internalTokenSource.Token;
 
@@ -150,10 +152,10 @@ public sealed class WebRconClient : IRconClient, IDisposable
     {
         try
         {
+            // Fragments are gathered until a receive ends the message, which is then decoded whole.
+            var received = new List<byte>();
             while( Connected && !Disconnecting && !startupToken.IsCancellationRequested && !internalToken.IsCancellationRequested )
             {
-                // Fragments are dropped: only a receive that ends a message is decoded, so a reply
-                // longer than one buffer loses its earlier parts.
                 var buffer = WebSocket.CreateClientBuffer( 65535, 65535 );
 
                 try
@@ -161,9 +163,11 @@ public sealed class WebRconClient : IRconClient, IDisposable
                     // The receive itself is not cancellable; Disconnect ends it by closing or
                     // aborting the socket, which makes it throw.
                     var result = await WebSocketClient!.ReceiveAsync( buffer, CancellationToken.None );
+                    received.AddRange( buffer.Take( result.Count ) );
                     if( result.EndOfMessage )
                     {
-                        var string_message = Encoding.UTF8.GetString( buffer.Array!, 0, result.Count );
+                        var string_message = Encoding.UTF8.GetString( received.ToArray() );
+                        received.Clear();
 
                         if( !string.IsNullOrWhiteSpace( string_message ) )
                         {
@@ -216,7 +220,7 @@ public sealed class WebRconClient : IRconClient, IDisposable
             Disconnecting = true;
 
             // Throws if Connect never created the token source; the catch below logs it, and
-            // StartupCheck is still cleared.
+            // Disconnecting and StartupCheck are still cleared.
             internalTokenSource!.Cancel();
             // cancelling / closing the socket causes a WebSocketException - wait
             Thread.Sleep( 1000 );
@@ -250,6 +254,7 @@ public sealed class WebRconClient : IRconClient, IDisposable
         }
         finally
         {
+            Disconnecting = false;
             StartupCheck = false;
         }
     }

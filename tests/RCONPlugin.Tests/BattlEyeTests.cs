@@ -20,7 +20,14 @@ public class BattlEyeTests
         using var wrong = new BattlEyeClient();
         var packets = new ConcurrentQueue<BattlEyePacket>();
         client.DataReceived += (s, p) => packets.Enqueue(p);
-        await Task.WhenAll(Net.Connect(client, peer.Port, "secret"), Net.Connect(wrong, peer.Port, "nope"));
+        // a Disconnect before any Connect leaves the client usable
+        client.Disconnect();
+        var connecting = Net.Connect(client, peer.Port, "secret");
+        // while that Connect holds the client, one refused at once and one cancelled while waiting its turn leave it alone
+        await client.Connect(IPAddress.Loopback, peer.Port, "", CancellationToken.None);
+        using var giveUp = new CancellationTokenSource(300);
+        await client.Connect(IPAddress.Loopback, peer.Port, "secret", giveUp.Token);
+        await Task.WhenAll(connecting, Net.Connect(wrong, peer.Port, "nope"));
         Assert.True(client.StartupCheck);
         Assert.False(wrong.StartupCheck);
 

@@ -16,14 +16,38 @@ public class TelnetTests
         using var wrong = new TelnetClient { LoginFormat = "login {0}" };
         var lines = Net.Bodies(client);
         var refused = Net.Bodies(wrong);
+        // a server that closes each connection at once: the client notices and connects again
+        using var closing = new TcpPeerThatCloses();
+        using var dropped = new TelnetClient();
+        _ = Net.Connect(dropped, closing.Port, "secret");
         await Task.WhenAll(Net.Connect(client, peer.Port, "secret"), Net.Connect(wrong, peer.Port, "nope"));
         Assert.True(client.StartupCheck);
         await client.SendMessage("list");
         await wrong.SendMessage("list");
-        await Net.Until(() => lines.Count == 2 && refused.Count == 1);
+        await Net.Until(() => lines.Count == 2 && refused.Count == 1 && closing.Accepted == 2);
         Assert.Equal(["Logon successful.", "Executed: list"], lines);
         Assert.Equal(["Password incorrect, disconnecting."], refused);
+        Assert.Equal(2, closing.Accepted);
     }
+}
+
+class TcpPeerThatCloses : IDisposable
+{
+    readonly TcpListener listener = new(IPAddress.Loopback, 0);
+    public int Port => ((IPEndPoint)listener.LocalEndpoint).Port;
+    public int Accepted;
+
+    public TcpPeerThatCloses()
+    {
+        listener.Start();
+        _ = Task.Run(async () =>
+        {
+            try { while (true) { using var accepted = await listener.AcceptTcpClientAsync(); Accepted++; } }
+            catch (Exception) { }
+        });
+    }
+
+    public void Dispose() => listener.Stop();
 }
 
 public class WebRconTests
@@ -36,6 +60,8 @@ public class WebRconTests
         using var wrong = new WebRconClient();
         var packets = new ConcurrentQueue<WebRconPacket>();
         client.DataReceived += (s, p) => packets.Enqueue(p);
+        // a Disconnect before any Connect leaves the client usable
+        client.Disconnect();
         await Task.WhenAll(Net.Connect(client, peer.Port, "secret"), Net.Connect(wrong, peer.Port, "nope"));
         Assert.True(client.StartupCheck);
         Assert.False(wrong.StartupCheck);

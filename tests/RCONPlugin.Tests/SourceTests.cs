@@ -22,6 +22,8 @@ public class SourceTests
         using var server = Serve(port);
         server.AuthenticationFailure += (s, e) => failures++;
         using var client = new SourceRconClient { ConnectWaitDelayMs = 0, LoginWaitDelayMs = 0 };
+        // a Disconnect before any Connect leaves the client usable
+        client.Disconnect();
         await Net.Connect(client, port, "secret");
         Assert.True(client.StartupCheck);
         var reply = await client.SendMessage(new SourceRconPacket("status"));
@@ -33,6 +35,36 @@ public class SourceTests
         // the server replies before it raises AuthenticationFailure
         await Net.Until(() => failures > 0);
         Assert.True(failures > 0);
+    }
+
+    [Fact]
+    public async Task R1_ClientStopsWaitingForRepliesThatDoNotCome()
+    {
+        // a port that takes connections but never answers, and a server that answers no command
+        var silent = new TcpListener(IPAddress.Loopback, 0);
+        silent.Start();
+        int silentPort = ((IPEndPoint)silent.LocalEndpoint).Port, mutePort = Net.FreePort();
+        using var mute = new SourceRconServer { IPBinding = IPAddress.Loopback, Port = mutePort, Password = "secret" };
+        mute.Start();
+        using var waiting = new SourceRconClient { ConnectWaitDelayMs = 0, LoginWaitDelayMs = 0 };
+        using var stopped = new SourceRconClient { ConnectWaitDelayMs = 0, LoginWaitDelayMs = 0 };
+        using var asking = new SourceRconClient { ConnectWaitDelayMs = 0, LoginWaitDelayMs = 0 };
+        using var cancelStartup = new CancellationTokenSource(500);
+        var timingOut = waiting.Connect(IPAddress.Loopback, silentPort, "secret", cancelStartup.Token);
+        var disconnected = Net.Connect(stopped, silentPort, "secret");
+        await Net.Connect(asking, mutePort, "secret");
+        var unanswered = asking.SendMessage(new SourceRconPacket("status"));
+        await Task.Delay(500);
+        // a Disconnect ends the wait for the login reply
+        stopped.Disconnect();
+        await disconnected.WaitAsync(TimeSpan.FromSeconds(5));
+        Assert.False(stopped.StartupCheck);
+        // without one, the waits for the login reply and for the command's reply time out, and a
+        // client whose startup was cancelled meanwhile is not taken as logged in
+        await timingOut.WaitAsync(TimeSpan.FromSeconds(15));
+        Assert.False(waiting.StartupCheck);
+        Assert.Null(await unanswered.WaitAsync(TimeSpan.FromSeconds(15)));
+        silent.Stop();
     }
 
     [Fact]
