@@ -573,10 +573,11 @@ namespace steamcmdplugin
             }
 
             // The app is always updated before any workshop items. Only the last chunk's result
-            // decides the final status.
+            // decides the final status. Items are skipped once the app run has aborted the task or
+            // handed it on to a retry.
             ActionResult res = await UpdateApp(appName, betaTag, null);
 
-            if (WorkshopItemIDs != null && WorkshopItemIDs.Any() && !SuppressModDownloads)
+            if (UpdateTask == task && WorkshopItemIDs != null && WorkshopItemIDs.Any() && !SuppressModDownloads)
             {
                 Logger.Info("Downloading steam workshop items...");
                 UpdateTask.Name = "Installing Workshop Items...";
@@ -651,6 +652,7 @@ namespace steamcmdplugin
             // carried over.
             ExitState = SteamUpdateState.Success;
 
+            proc?.Dispose();
             proc = new()
             {
                 Win32RequiresConsoleAssistant = true,
@@ -1015,7 +1017,7 @@ namespace steamcmdplugin
         public async Task<JObject?> GetAppManifestData()
         {
             if (CurrentApp == null) throw new InvalidOperationException("CurrentApp hasn't been set!");
-            HttpClient wc = new HttpClient();
+            using HttpClient wc = new HttpClient();
             var SteamCMDAPI = $"{SteamCMDAPIURI}{CurrentApp.ID}";
             wc.DefaultRequestHeaders.Clear();
             wc.DefaultRequestHeaders.Add("user-agent", "CaldaNix-AMP-SteamCMDPlugin");

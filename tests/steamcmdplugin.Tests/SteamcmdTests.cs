@@ -116,12 +116,14 @@ public class SteamcmdTests : IDisposable
 	public async Task UnknownAppFailsWithNoSubscription()
 	{
 		helper.CurrentApp = new AppInfo { ID = 1, AnonymousLogin = true };
-		var (task, end, _) = await Update();
+		// The aborted update downloads none of the workshop items.
+		var (task, end, _) = await Update(new() { "7" });
 		Assert.True(end.Error);
 		Assert.Equal(TaskState.Killed, task.State);
 		Assert.Equal("Steam login required", task.Reason);
 		Assert.Equal(new[] { "steam_NoUsernamePassword" }, pushed);
 		Assert.Equal("", helper.Username);
+		Assert.False(Directory.Exists(Path.Combine(dir, "1", "steamapps", "workshop")));
 
 		// A logged-in account that lacks the app has no access.
 		Call("SteamUsernamePassword", "bob", "pw");
