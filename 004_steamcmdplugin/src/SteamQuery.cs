@@ -364,11 +364,13 @@ namespace steamcmdplugin {
 		}
 
 		/// <summary>
-		/// Only valid after a successful Init; before it both fields are null.
+		/// Only valid after Init; a failed Init leaves the token source null. The receive loop is
+		/// cancelled first, as Shutdown does, so it ends rather than spinning on the disposed socket.
 		/// </summary>
 		public void Dispose() {
+			if (tokensource?.IsCancellationRequested == false) tokensource.Cancel();
 			client.Dispose();
-			tokensource.Dispose();
+			tokensource?.Dispose();
 		}
 	}
 
@@ -423,8 +425,9 @@ namespace steamcmdplugin {
 		}
 
 		public void Dispose() {
+			if (tokensource?.IsCancellationRequested == false) tokensource.Cancel();
 			client.Dispose();
-			tokensource.Dispose();
+			tokensource?.Dispose();
 		}
 	}
 }

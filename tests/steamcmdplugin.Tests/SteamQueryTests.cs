@@ -22,6 +22,19 @@ public class SteamQueryTests
 		return (await client.ReceiveAsync().WaitAsync(TimeSpan.FromSeconds(5))).Buffer;
 	}
 
+	// Disposes without Shutdown, then counts the errors a receive loop still running on the disposed socket raises.
+	static async Task<int> ErrorsAfterDispose(IDisposable listener)
+	{
+		listener.Dispose();
+		await Task.Delay(100);
+		int errors = 0;
+		EventHandler<System.Runtime.ExceptionServices.FirstChanceExceptionEventArgs> count = (_, e) => { if (e.Exception is ObjectDisposedException { ObjectName: "System.Net.Sockets.UdpClient" }) Interlocked.Increment(ref errors); };
+		AppDomain.CurrentDomain.FirstChanceException += count;
+		await Task.Delay(200);
+		AppDomain.CurrentDomain.FirstChanceException -= count;
+		return errors;
+	}
+
 	[Fact]
 	public async Task ClientAndServerAnswerInfoPingAndPlayerQueries()
 	{
@@ -50,7 +63,7 @@ public class SteamQueryTests
 		Assert.Equal(new byte[] { 0xff, 0xff, 0xff, 0xff, 0x44, 0 }, await Ask(port, 0x55, 0xff, 0xff, 0xff, 0xff));
 		Assert.Equal(3, queries);
 		Assert.Equal(7, packets);
-		server.Shutdown();
+		Assert.Equal(0, await ErrorsAfterDispose(server));
 	}
 
 	[Fact]
@@ -64,6 +77,6 @@ public class SteamQueryTests
 		using var client = new UdpClient();
 		await client.SendAsync(new byte[] { 1 }, 1, new IPEndPoint(IPAddress.Loopback, port));
 		await received.Task.WaitAsync(TimeSpan.FromSeconds(5));
-		waiter.Shutdown();
+		Assert.Equal(0, await ErrorsAfterDispose(waiter));
 	}
 }
