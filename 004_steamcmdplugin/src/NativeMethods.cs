@@ -8,6 +8,7 @@ namespace steamcmdplugin {
 	/// </summary>
 	internal class NativeMethods {
 		[DllImport("kernel32.dll", EntryPoint = "CreateSymbolicLinkW", CharSet = CharSet.Unicode)]
-		public static extern int CreateSymbolicLink(string lpSymlinkFileName, string lpTargetFileName, int dwFlags);
+		[return: MarshalAs(UnmanagedType.U1)]
+		public static extern bool CreateSymbolicLink(string lpSymlinkFileName, string lpTargetFileName, int dwFlags);
 	}
 }

@@ -56,7 +56,7 @@ namespace steamcmdplugin {
 			public bool KeepSteamCMDScripts = false;
 
 			/// <summary>
-			/// Stored encrypted, unlike the username and password below, which are marked
+			/// Stored encrypted, as is the account password below; the username is marked
 			/// StoreEncrypted(false).
 			/// </summary>
 			[WebSetting(Name = "Beta Password", Category = 0, Order = 0, FormType = FormType.Password, Description = "The password to be used for participating in betas via SteamCMD if required.")]
@@ -71,7 +71,7 @@ namespace steamcmdplugin {
 			[RequiresFeatures(LicenceFeatures.DownloadCredentials)]
 			public string SteamUsername = "";
 			[WebSetting(Name = "Steam Password", Category = 7, Order = 7, FormType = FormType.UserPassword, Description = "Pre-supplied password for SteamCMD")]
-			[StoreEncrypted(false)]
+			[StoreEncrypted(true)]
 			[RequiresFeatures(LicenceFeatures.DownloadCredentials)]
 			public string SteamPassword = "";
 			[WebSetting(Name = "Show download speed in bits", Category = 5, Order = 5, Description = "If enabled, download speeds will be shown in bits per second instead of bytes.")]
