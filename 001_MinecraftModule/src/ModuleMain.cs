@@ -413,12 +413,12 @@ namespace MinecraftModule
                 try
                 {
                     // Blocks until the write finishes so the lock covers it. A failure is logged
-                    // only at debug level.
+                    // as an error.
                     File.WriteAllLinesAsync(configFilePath, settingsLines).UnwrapTask();
                 }
                 catch (Exception e)
                 {
-                    Log.Debug($"Failed to write Minecraft config file: {e.Message}");
+                    Log.Error($"Failed to write Minecraft config file: {e.Message}");
                 }
             }
         }

@@ -197,38 +197,37 @@ namespace MinecraftModule
         public async Task DiscoverPlugins()
         {
             this.log.Debug("Checking for installed plugins and retrieving metadata. (async)");
-            // Cleared before the semaphore is taken, so a concurrent run can interleave its own
-            // additions with this one.
-            this.InstalledPlugins.Clear();
-
-            string PluginStorePath = Path.Combine(config.Minecraft.ServerPath, PluginsRoot);
-
-            if (!Directory.Exists(PluginStorePath))
-            {
-                try
-                {
-                    Directory.CreateDirectory(PluginStorePath);
-                }
-                catch (Exception e)
-                {
-                    this.log.Error("The Plugins directory does not exist, and it couldn't be created.");
-                    this.log.WriteException(e);
-                    return;
-                }
-            }
-
-            // First we need to build a list of all the unique plugin ids this will help control API usage
-            Dictionary<int, PluginEntry> discoveredPlugins = new();
-            // Synchronization object to protect multithreaded access to discoveredPlugins
-
+            // Synchronization object to protect multithreaded access to InstalledPlugins: taken
+            // before the list is cleared and released once it is filled, so concurrent runs take
+            // turns instead of interleaving their entries.
             await _installedPluginsSemaphore.WaitAsync();
-
-            //Corrected Scheme: {id}-v{version}.jar
-            //Corrected Scheme: {id}-v{version}__{name}.jar
-
 
             try
             {
+                this.InstalledPlugins.Clear();
+
+                string PluginStorePath = Path.Combine(config.Minecraft.ServerPath, PluginsRoot);
+
+                if (!Directory.Exists(PluginStorePath))
+                {
+                    try
+                    {
+                        Directory.CreateDirectory(PluginStorePath);
+                    }
+                    catch (Exception e)
+                    {
+                        this.log.Error("The Plugins directory does not exist, and it couldn't be created.");
+                        this.log.WriteException(e);
+                        return;
+                    }
+                }
+
+                // First we need to build a list of all the unique plugin ids this will help control API usage
+                Dictionary<int, PluginEntry> discoveredPlugins = new();
+
+                //Corrected Scheme: {id}-v{version}.jar
+                //Corrected Scheme: {id}-v{version}__{name}.jar
+
                 DirectoryInfo d = new DirectoryInfo(PluginStorePath);
 
                 IEnumerable<FileInfo> Files;
@@ -281,55 +280,55 @@ namespace MinecraftModule
                         discoveredPlugins.Add(id, p);
                     }
                 }
+
+                // Now we have a a complete list of all plugins discovered
+                // we can query all the unique ids.
+
+                var uniqueIds = discoveredPlugins.Where(p => p.Value.id > 0).Select(p => p.Key);
+
+                // External-only installs end here, so the discovered managed entries are never added
+                // to InstalledPlugins on this path.
+                if (!uniqueIds.Any())
+                {
+                    return;
+                }
+
+                // At this point a single DiscoverPlugins() call can only proceed to
+                // the next point once all the plugins have been queried,
+                // this should help against multiple simultaneous calls ballooning API usage.
+
+                var remotePluginInfo = await GetPluginsByIds(uniqueIds);
+                var remotePluginsToProcess = remotePluginInfo.Where(p => discoveredPlugins.ContainsKey(p.id));
+
+                // Now we can update our local store with the provided information
+                foreach (var remote in remotePluginsToProcess)
+                {
+                    if (remote != null)
+                    {
+                        discoveredPlugins[remote.id].name = remote.name;
+                        discoveredPlugins[remote.id].tag = remote.tag;
+                        // Overwrites version with the catalogue's latest. The local version stays in
+                        // installedVersion.
+                        discoveredPlugins[remote.id].version = remote.version;
+                        discoveredPlugins[remote.id].versions = remote.versions;
+                        discoveredPlugins[remote.id].icon = remote.icon;
+                        discoveredPlugins[remote.id].author = remote.author;
+                        discoveredPlugins[remote.id].category = remote.category;
+                        discoveredPlugins[remote.id].downloads = remote.downloads;
+                        discoveredPlugins[remote.id].likes = remote.likes;
+                        discoveredPlugins[remote.id].file = remote.file;
+                    }
+                }
+
+                // Entries whose lookup failed are still added, carrying only their local id, filename
+                // and version.
+                this.InstalledPlugins.AddRange(discoveredPlugins.Values);
+                log.Debug("Finished plugin discovery.");
             }
             finally
             {
                 _installedPluginsSemaphore.Release();
             }
-
-            // Now we have a a complete list of all plugins discovered
-            // we can query all the unique ids.
-
-            var uniqueIds = discoveredPlugins.Where(p => p.Value.id > 0).Select(p => p.Key);
-
-            // External-only installs end here, so the discovered managed entries are never added
-            // to InstalledPlugins on this path.
-            if (!uniqueIds.Any())
-            {
-                return;
-            }
-
-            // At this point a single DiscoverPlugins() call can only proceed to
-            // the next point once all the plugins have been queried,
-            // this should help against multiple simultaneous calls ballooning API usage.
-
-            var remotePluginInfo = await GetPluginsByIds(uniqueIds);
-            var remotePluginsToProcess = remotePluginInfo.Where(p => discoveredPlugins.ContainsKey(p.id));
-
-            // Now we can update our local store with the provided information
-            foreach (var remote in remotePluginsToProcess)
-            {
-                if (remote != null)
-                {
-                    discoveredPlugins[remote.id].name = remote.name;
-                    discoveredPlugins[remote.id].tag = remote.tag;
-                    // Overwrites version with the catalogue's latest. The local version stays in
-                    // installedVersion.
-                    discoveredPlugins[remote.id].version = remote.version;
-                    discoveredPlugins[remote.id].versions = remote.versions;
-                    discoveredPlugins[remote.id].icon = remote.icon;
-                    discoveredPlugins[remote.id].author = remote.author;
-                    discoveredPlugins[remote.id].category = remote.category;
-                    discoveredPlugins[remote.id].downloads = remote.downloads;
-                    discoveredPlugins[remote.id].likes = remote.likes;
-                    discoveredPlugins[remote.id].file = remote.file;
-                }
-            }
-
-            // Entries whose lookup failed are still added, carrying only their local id, filename
-            // and version.
-            this.InstalledPlugins.AddRange(discoveredPlugins.Values);
-            log.Debug("Finished plugin discovery.");
         }
 
         public void Dispose()

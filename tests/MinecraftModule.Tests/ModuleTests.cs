@@ -31,6 +31,10 @@ public class ModuleTests
         Assert.Contains(plugins, p => p.id == 123 && p.name == "Essentials" && p.installedVersion == 5 && p.version.id == 9 && p.PluginFilename.EndsWith("123-v5.jar"));
         Assert.Contains(plugins, p => p.id < 0 && p.name == "own (External Plugin)");
         Assert.Contains(plugins, p => p.id < 0 && p.name == "Vault-v1.7.3 (External Plugin)");
+        // Two discovery runs at once still list each file once.
+        var manager = new PluginManager(i.Module.Settings, new ListLogger());
+        await Task.WhenAll(manager.DiscoverPlugins(), manager.DiscoverPlugins());
+        Assert.Equal(3, manager.InstalledPlugins.Count);
     }
 
     [Fact]

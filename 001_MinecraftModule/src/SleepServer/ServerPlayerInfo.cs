@@ -8,7 +8,7 @@ namespace MinecraftModule.SleepServer
     [Serializable]
     public class ServerPlayerInfo
     {
-        private string id { get; set; }
-        private string name { get; set; }
+        public string id { get; set; }
+        public string name { get; set; }
     }
 }
