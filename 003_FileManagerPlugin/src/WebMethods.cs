@@ -465,6 +465,8 @@ namespace FileManagerPlugin
                 );
 
             var archive = GetFile(ArchivePath);
+            if (archive == null)
+                return ActionResult.AccessDenied;
 
             if (!archive.Extension.Equals(".zip", StringComparison.CurrentCultureIgnoreCase))
                 return ActionResult.FailureReason(
@@ -607,9 +609,9 @@ namespace FileManagerPlugin
         {
             string[] parts = Directory.Split(new[] { Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar },
                 StringSplitOptions.RemoveEmptyEntries);
-            // An empty path means the base folder itself, so it skips indexing the first part and
-            // falls through to the local branch.
-            string part0 = string.IsNullOrEmpty(Directory) ? string.Empty : parts[0];
+            // A path with no parts, such as an empty one (the base folder itself) or one of
+            // separators alone, skips indexing the first part and falls through to the local branch.
+            string part0 = parts.Length == 0 ? string.Empty : parts[0];
             DirectoryInfo dir;
             if (part0.StartsWith("__VDS__"))
             {
@@ -644,11 +646,11 @@ namespace FileManagerPlugin
             // checked or split, so client paths work the same on every host.
             Dir = ForwardAndBackslashes().Replace(Dir, Path.DirectorySeparatorChar.ToString() ?? "");
 
-            // Only an empty or blank path counts as the root request, and only that request lists
-            // the virtual directories.
-            bool isRootRequest = string.IsNullOrWhiteSpace(Dir);
+            // Only an empty or blank path, or one of separators alone, counts as the root request,
+            // and only that request lists the virtual directories.
+            bool isRootRequest = string.IsNullOrWhiteSpace(Dir.Trim(Path.DirectorySeparatorChar));
 
-            var D = GetDirectory(Dir);
+            var D = GetDirectory(isRootRequest ? string.Empty : Dir);
             // A refused or missing directory returns an empty listing instead of an error.
             if (D is not { Exists: true }) return Array.Empty<DirectoryListing>();
 
@@ -811,17 +813,19 @@ namespace FileManagerPlugin
             }
 
             FileStream fs;
+            // Download streams are kept under the file name behind a NUL character, which no path
+            // can hold, so a download never picks up the write-only stream of an upload.
+            string streamKey = "\0" + Filename;
             lock (_openFileStreams)
             {
                 // Download streams are shared per file name and opened with ReadWrite sharing, so
                 // uploads or edits to the same file are not blocked while it is being read.
-                if (!_openFileStreams.TryGetValue(Filename, out var fileStreamOccupancy))
+                if (!_openFileStreams.TryGetValue(streamKey, out var fileStreamOccupancy))
                 {
                     fs = new FileStream(file.FullName, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
-                    // Read streams are stored with an empty session id. ReleaseFileUploadLock
-                    // compares this against the caller's session.
+                    // Read streams are stored with an empty session id.
                     fileStreamOccupancy = new FileStreamOccupancy(fs, DateTime.UtcNow, Guid.Empty);
-                    _openFileStreams.TryAdd(Filename, fileStreamOccupancy);
+                    _openFileStreams.TryAdd(streamKey, fileStreamOccupancy);
                 }
                 else
                 {
@@ -830,30 +834,38 @@ namespace FileManagerPlugin
                 }
             }
 
-            // This is the number of bytes left from Offset to the end. For example, a 100,000 byte
-            // file at offset 65,536 leaves 34,464, and that becomes the buffer size when ChunkSize
-            // is the default 65,536.
-            var fileSize = fs.Length - Offset;
-            var bufferSize = (int)Math.Min(ChunkSize, fileSize);
-            var buffer = new byte[bufferSize];
-
-            if (fs.Position != Offset)
+            // One caller at a time seeks and reads the shared stream. A stream that another
+            // caller's last read closed meanwhile is looked up or opened again.
+            lock (fs)
             {
-                fs.Seek(Offset, SeekOrigin.Begin);
-            }
+                if (!fs.CanRead)
+                    return ReadFileChunk(Filename, Offset, ChunkSize);
 
-            // The stream is closed and forgotten once a read reaches the end of the file. Streams
-            // abandoned before that are closed by the timer after 30 seconds idle.
-            if (fs.Read(buffer, 0, bufferSize) == fileSize)
-            {
-                lock (_openFileStreams)
+                // This is the number of bytes left from Offset to the end. For example, a 100,000 byte
+                // file at offset 65,536 leaves 34,464, and that becomes the buffer size when ChunkSize
+                // is the default 65,536.
+                var fileSize = fs.Length - Offset;
+                var bufferSize = (int)Math.Min(ChunkSize, fileSize);
+                var buffer = new byte[bufferSize];
+
+                if (fs.Position != Offset)
                 {
-                    fs.Dispose();
-                    _openFileStreams.TryRemove(Filename, out _);
+                    fs.Seek(Offset, SeekOrigin.Begin);
                 }
-            }
 
-            return ActionResult<string>.Success(Convert.ToBase64String(buffer));
+                // The stream is closed and forgotten once a read reaches the end of the file. Streams
+                // abandoned before that are closed by the timer after 30 seconds idle.
+                if (fs.Read(buffer, 0, bufferSize) == fileSize)
+                {
+                    lock (_openFileStreams)
+                    {
+                        fs.Dispose();
+                        _openFileStreams.TryRemove(streamKey, out _);
+                    }
+                }
+
+                return ActionResult<string>.Success(Convert.ToBase64String(buffer));
+            }
         }
 
         [JSONMethod]
@@ -933,6 +945,7 @@ namespace FileManagerPlugin
 
                 fileStream = _openFileStreams[Filename].FileStream;
                 fileLock = _openFileStreams[Filename].FileLock;
+                _openFileStreams[Filename].LastUpdate = DateTime.UtcNow;
             }
 
             await fileLock.WaitAsync();
@@ -1059,6 +1072,8 @@ namespace FileManagerPlugin
                 return ActionResult.AccessDenied;
 
             var destination = GetFile(Path.Combine(TargetDirectory, origin.Name));
+            if (destination == null)
+                return ActionResult.AccessDenied;
 
             if (destination.Exists)
             {
@@ -1281,7 +1296,7 @@ namespace FileManagerPlugin
 
             // The leading "/" segment is dropped and the remaining URL segments are decoded and
             // joined back into a relative path, for example "/a/b%20c.txt" becomes "a/b c.txt".
-            string realPath = string.Join("", FilePath.Segments.Skip(1).Select(WebUtility.UrlDecode));
+            string realPath = string.Join("", FilePath.Segments.Skip(1).Select(Uri.UnescapeDataString));
             if (!CanDownloadExtension(Path.GetExtension(realPath)))
                 return null;
 
@@ -1294,7 +1309,7 @@ namespace FileManagerPlugin
             if (!session.HasPermission(FileManagerPermissions.UploadFiles))
                 return false;
 
-            string realPath = string.Join("", FilePath.Segments.Skip(1).Select(WebUtility.UrlDecode));
+            string realPath = string.Join("", FilePath.Segments.Skip(1).Select(Uri.UnescapeDataString));
             var file = GetFile(realPath);
 
             if (file == null) //Either it's not permitted or it doesn't exist.
@@ -1351,8 +1366,8 @@ namespace FileManagerPlugin
         #region IDisposable
 
         /// <summary>
-        /// Only the timer is released here. Any streams still held in the dictionary are left for
-        /// the cleanup callback.
+        /// The timer is released here, and so are any streams still held in the dictionary, as the
+        /// cleanup callback no longer runs.
         /// </summary>
         protected virtual void Dispose(bool disposing)
         {
@@ -1361,6 +1376,8 @@ namespace FileManagerPlugin
                 if (disposing)
                 {
                     _cleanupTimer.Dispose();
+                    foreach (var fileStreamOccupancy in _openFileStreams.Values)
+                        fileStreamOccupancy.FileStream.Dispose();
                 }
 
                 disposedValue = true;

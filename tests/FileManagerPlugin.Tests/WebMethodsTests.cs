@@ -78,15 +78,23 @@ public class WebMethodsTests : IDisposable
     }
 
     [Fact]
-    public void F2_DownloadsByChunkAndDirect()
+    public async Task F2_DownloadsByChunkAndDirect()
     {
         W("sub/d b.txt", "hello world");
         var c = fm.GetFileChunk("sub/d b.txt", 6, 100);
         Assert.Equal(("world", 5), (Text(c.Base64Data), c.BytesLength));
+        Assert.True((await fm.WriteFileChunk("sub/d b.txt", B64("new"), 0, false)).Status);
         Assert.Equal("hello", Text(fm.ReadFileChunk("sub/d b.txt", 0, 5).Result));
         Assert.Equal(" world", Text(fm.ReadFileChunk("sub/d b.txt", 5).Result));
         Assert.Equal(P("sub/d b.txt"), fm.GetFile(U("sub/d%20b.txt"), Admin).FullName);
         Assert.Null(fm.GetFile(U("sub/d%20b.txt"), Without("DownloadFiles")));
+        var text = string.Concat(Enumerable.Range(0, 5000).Select(i => (char)('a' + i % 26)));
+        W("big.txt", text);
+        Parallel.For(0, 20000, i =>
+        {
+            int at = i % 3 == 0 ? 4990 : i * 7 % 4990;
+            Assert.Equal(text.Substring(at, 10), Text(fm.ReadFileChunk("big.txt", at, 10).Result));
+        });
     }
 
     [Fact]
