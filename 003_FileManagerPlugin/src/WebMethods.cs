@@ -913,10 +913,11 @@ namespace FileManagerPlugin
             // replaced only when the last chunk arrives.
             var tempFilename = $"{file.FullName}.uploading-{currentSessionID}";
 
-            // An upload at offset 0 restarts by discarding any temporary file left by an earlier
-            // attempt from the same session.
+            // An upload at offset 0 restarts by closing the session's stream still open on it and
+            // discarding any temporary file left by an earlier attempt from the same session.
             if (Offset == 0 && File.Exists(tempFilename))
             {
+                ReleaseFileUploadLock(Filename);
                 File.Delete(tempFilename);
             }
 

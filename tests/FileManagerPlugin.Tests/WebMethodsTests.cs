@@ -108,6 +108,10 @@ public class WebMethodsTests : IDisposable
         Assert.False(File.Exists(P("w.txt")));
         Assert.True((await fm.WriteFileChunk("w.txt", B64("345"), 2, true)).Status);
         Assert.Equal("12345", R("w.txt"));
+        Assert.True((await fm.WriteFileChunk("w.txt", B64("ab"), 0, false)).Status);
+        Assert.True((await fm.WriteFileChunk("w.txt", B64("ab"), 0, false)).Status);
+        Assert.True((await fm.WriteFileChunk("w.txt", B64("c"), 2, true)).Status);
+        Assert.Equal("abc", R("w.txt"));
         W("s.txt", "longer old text");
         Assert.True(fm.SetFile(U("s.txt"), Admin, S("direct")));
         Assert.Equal("direct", R("s.txt"));
