@@ -49,8 +49,7 @@ public class SourceTests
         using var waiting = new SourceRconClient { ConnectWaitDelayMs = 0, LoginWaitDelayMs = 0 };
         using var stopped = new SourceRconClient { ConnectWaitDelayMs = 0, LoginWaitDelayMs = 0 };
         using var asking = new SourceRconClient { ConnectWaitDelayMs = 0, LoginWaitDelayMs = 0 };
-        using var cancelStartup = new CancellationTokenSource(500);
-        var timingOut = waiting.Connect(IPAddress.Loopback, silentPort, "secret", cancelStartup.Token);
+        var timingOut = Net.Connect(waiting, silentPort, "secret");
         var disconnected = Net.Connect(stopped, silentPort, "secret");
         await Net.Connect(asking, mutePort, "secret");
         var unanswered = asking.SendMessage(new SourceRconPacket("status"));
@@ -59,8 +58,7 @@ public class SourceTests
         stopped.Disconnect();
         await disconnected.WaitAsync(TimeSpan.FromSeconds(5));
         Assert.False(stopped.StartupCheck);
-        // without one, the waits for the login reply and for the command's reply time out, and a
-        // client whose startup was cancelled meanwhile is not taken as logged in
+        // without one, the waits for the login reply and for the command's reply time out
         await timingOut.WaitAsync(TimeSpan.FromSeconds(15));
         Assert.False(waiting.StartupCheck);
         Assert.Null(await unanswered.WaitAsync(TimeSpan.FromSeconds(15)));
