@@ -219,9 +219,8 @@ public sealed class WebRconClient : IRconClient, IDisposable
             log.Info( $"Web RCON disconnecting..." );
             Disconnecting = true;
 
-            // Throws if Connect never created the token source; the catch below logs it, and
-            // Disconnecting and StartupCheck are still cleared.
-            internalTokenSource!.Cancel();
+            // Before any Connect there is no token source to cancel and no socket to close.
+            internalTokenSource?.Cancel();
             // cancelling / closing the socket causes a WebSocketException - wait
             Thread.Sleep( 1000 );
 
@@ -232,7 +231,7 @@ public sealed class WebRconClient : IRconClient, IDisposable
             }
             catch { }
 
-            if( WebSocketClient!.State != WebSocketState.Closed )
+            if( WebSocketClient != null && WebSocketClient.State != WebSocketState.Closed )
             {
                 WebSocketClient.Abort();
             }
@@ -254,7 +253,6 @@ public sealed class WebRconClient : IRconClient, IDisposable
         }
         finally
         {
-            Disconnecting = false;
             StartupCheck = false;
         }
     }
