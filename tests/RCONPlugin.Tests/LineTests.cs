@@ -31,23 +31,16 @@ public class TelnetTests
     }
 }
 
-class TcpPeerThatCloses : IDisposable
+/// <summary>A peer that closes each connection as soon as it is accepted.</summary>
+class TcpPeerThatCloses() : TcpPeer(0, "")
 {
-    readonly TcpListener listener = new(IPAddress.Loopback, 0);
-    public int Port => ((IPEndPoint)listener.LocalEndpoint).Port;
     public int Accepted;
 
-    public TcpPeerThatCloses()
+    protected override Task Serve(NetworkStream stream)
     {
-        listener.Start();
-        _ = Task.Run(async () =>
-        {
-            try { while (true) { using var accepted = await listener.AcceptTcpClientAsync(); Accepted++; } }
-            catch (Exception) { }
-        });
+        Interlocked.Increment(ref Accepted);
+        return Task.CompletedTask;
     }
-
-    public void Dispose() => listener.Stop();
 }
 
 public class WebRconTests
