@@ -611,7 +611,10 @@ namespace steamcmdplugin
             // ended by a handler keeps its state and reason, and one handed on to a retry is left to it.
             if (UpdateTask == task)
             {
-                UpdateTask?.End((UpdateTask.State == TaskState.Ready) ? (res.Status ? TaskState.Completed : TaskState.Failed) : UpdateTask.State, (UpdateTask.State == TaskState.Ready) ? res.Reason : UpdateTask.Reason);
+                if (UpdateTask.State == TaskState.Ready)
+                    UpdateTask.End(res.Status ? TaskState.Completed : TaskState.Failed, res.Reason);
+                else
+                    UpdateTask.End(UpdateTask.State, UpdateTask.Reason);
                 UpdateTask = null;
             }
 
