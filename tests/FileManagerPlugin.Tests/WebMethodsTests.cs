@@ -60,7 +60,7 @@ public class WebMethodsTests : IDisposable
     }
 
     [Fact]
-    public void F1_ListsVirtualDirectoriesFoldersFilesAndExclusions()
+    public void ListsVirtualDirectoriesFoldersFilesAndExclusions()
     {
         W("a.txt", "a");
         W("sub/x", "x");
@@ -78,7 +78,7 @@ public class WebMethodsTests : IDisposable
     }
 
     [Fact]
-    public async Task F2_DownloadsByChunkAndDirect()
+    public async Task DownloadsByChunkAndDirect()
     {
         W("sub/d b.txt", "hello world");
         var c = fm.GetFileChunk("sub/d b.txt", 6, 100);
@@ -98,7 +98,7 @@ public class WebMethodsTests : IDisposable
     }
 
     [Fact]
-    public async Task F3_UploadsByChunkAndDirect()
+    public async Task UploadsByChunkAndDirect()
     {
         W("u.txt", "old");
         fm.AppendFileChunk("u.txt", "data:text/plain;base64," + B64("ab"), true);
@@ -120,7 +120,7 @@ public class WebMethodsTests : IDisposable
     }
 
     [Fact]
-    public void F4_CreatesAndExtractsArchives()
+    public void CreatesAndExtractsArchives()
     {
         W("arc/x.txt", "x");
         W("arc/in/y.txt", "y");
@@ -135,7 +135,7 @@ public class WebMethodsTests : IDisposable
     }
 
     [Fact]
-    public void F5_RenamesAndCopiesFiles()
+    public void RenamesAndCopiesFiles()
     {
         W("r.txt", "r");
         Directory.CreateDirectory(P("sub"));
@@ -147,7 +147,7 @@ public class WebMethodsTests : IDisposable
     }
 
     [Fact]
-    public void F6_TrashesFilesAndDirectoriesAndEmptiesTrash()
+    public void TrashesFilesAndDirectoriesAndEmptiesTrash()
     {
         W("t/a.txt", "a");
         W("d/x", "x");
@@ -160,7 +160,7 @@ public class WebMethodsTests : IDisposable
     }
 
     [Fact]
-    public void F7_CreatesAndRenamesDirectories()
+    public void CreatesAndRenamesDirectories()
     {
         Assert.True(fm.CreateDirectory("n").Status);
         Assert.False(fm.CreateDirectory("n").Status);
@@ -170,7 +170,7 @@ public class WebMethodsTests : IDisposable
     }
 
     [Fact]
-    public void F8_ChangesBackupExclusions()
+    public void ChangesBackupExclusions()
     {
         W("sub/e.txt", "e");
         Assert.True(fm.ChangeExclusion("sub", true, true).Status);
@@ -184,14 +184,14 @@ public class WebMethodsTests : IDisposable
     }
 
     [Fact]
-    public void F9_CalculatesMD5()
+    public void CalculatesMD5()
     {
         W("m.txt", "abc");
         Assert.Equal("900150983cd24fb0d6963f7d28e17f72", fm.CalculateFileMD5Sum("m.txt").Result);
     }
 
     [Fact]
-    public async Task F10_DownloadsFromURL()
+    public async Task DownloadsFromURL()
     {
         var server = new TcpListener(IPAddress.Loopback, 0);
         server.Start();

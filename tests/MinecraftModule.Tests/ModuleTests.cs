@@ -8,7 +8,7 @@ namespace MinecraftModule.Tests;
 public class ModuleTests
 {
     [Fact]
-    public async Task M1_InitLoadsSettingsDiscoversPluginsAndAppliesDefaults()
+    public async Task InitLoadsSettingsDiscoversPluginsAndAppliesDefaults()
     {
         using var i = new Instance("MinecraftModule.Minecraft.ServerMOTD=Hello", "MinecraftModule.Minecraft.SpecificPaperVersion=1.20.6");
         Directory.CreateDirectory(i.Plugins);
@@ -38,7 +38,7 @@ public class ModuleTests
     }
 
     [Fact]
-    public async Task M2_RefreshListPushesTheServerTypesVersions()
+    public async Task RefreshListPushesTheServerTypesVersions()
     {
         using var i = new Instance("MinecraftModule.Minecraft.ServerType=Paper_Spigot");
         await i.Init();
@@ -55,7 +55,7 @@ public class ModuleTests
     }
 
     [Fact]
-    public async Task M3_SetConfigPushesSavesAndSyncsServerProperties()
+    public async Task SetConfigPushesSavesAndSyncsServerProperties()
     {
         using var i = new Instance();
         File.WriteAllLines(Path.Combine(i.Server, "server.properties"), new[] { "#comment", "motd=old", "pvp=false", "difficulty=0", "region-file-compression=deflate", "server-port=25565" });
@@ -72,7 +72,7 @@ public class ModuleTests
     }
 
     [Fact]
-    public async Task M4_SelectionSources()
+    public async Task SelectionSources()
     {
         string home = Path.Combine(Path.GetTempPath(), "mcjdk" + Guid.NewGuid().ToString("N")), java = Path.Combine(home, "bin", "java");
         Directory.CreateDirectory(Path.GetDirectoryName(java));
@@ -104,7 +104,7 @@ public class ModuleTests
     }
 
     [Fact]
-    public async Task M5_DefaultScheduleTakesABackup()
+    public async Task DefaultScheduleTakesABackup()
     {
         using var i = new Instance();
         await i.Init();
@@ -132,7 +132,7 @@ public class ModuleTests
     }
 
     [Fact]
-    public async Task M6_PluginsInstallListAndRemove()
+    public async Task PluginsInstallListAndRemove()
     {
         using var i = new Instance();
         Directory.CreateDirectory(i.Plugins);

@@ -11,7 +11,7 @@ namespace RCONPlugin.Tests;
 public class BattlEyeTests
 {
     [Fact]
-    public async Task R3_ClientLogsInSendsAndAcknowledges()
+    public async Task ClientLogsInSendsAndAcknowledges()
     {
         using var peer = new BattlEyePeer(0, "secret");
         var acks = new ConcurrentQueue<byte>();
@@ -41,7 +41,7 @@ public class BattlEyeTests
     }
 
     [Fact]
-    public void R3_PacketsCarryTypesAndCrc()
+    public void PacketsCarryTypesAndCrc()
     {
         var command = new BattlEyePacket { Type = CommandSend, Body = "players" };
         var bytes = command.GetBytes();

@@ -9,7 +9,7 @@ namespace RCONPlugin.Tests;
 public class TelnetTests
 {
     [Fact]
-    public async Task R4_ClientLogsInWithLoginFormatAndExchangesLines()
+    public async Task ClientLogsInWithLoginFormatAndExchangesLines()
     {
         using var peer = new TelnetPeer(0, "secret") { LoginFormat = "login {0}" };
         using var client = new TelnetClient { LoginFormat = "login {0}" };
@@ -46,7 +46,7 @@ class TcpPeerThatCloses() : TcpPeer(0, "")
 public class WebRconTests
 {
     [Fact]
-    public async Task R5_ClientConnectsWithPasswordInPathAndExchangesPackets()
+    public async Task ClientConnectsWithPasswordInPathAndExchangesPackets()
     {
         using var peer = new WebRconPeer(0, "secret");
         using var client = new WebRconClient();
@@ -69,7 +69,7 @@ public class WebRconTests
 public class PanelTests
 {
     [Fact]
-    public async Task R6_ClientLogsInThroughApiAndStreamsConsole()
+    public async Task ClientLogsInThroughApiAndStreamsConsole()
     {
         using var peer = new PanelPeer(0, "secret", "admin");
         using var client = new AMPRconClient { SecureMode = false };
@@ -93,7 +93,7 @@ public class PanelTests
 public class UdpLoggerTests
 {
     [Fact]
-    public async Task R7_LoggerReceivesLogLines()
+    public async Task LoggerReceivesLogLines()
     {
         using var logger = new UDPlogger(IPAddress.Any);
         var lines = new ConcurrentQueue<string>();

@@ -16,7 +16,7 @@ public class SourceTests
     }
 
     [Fact]
-    public async Task R1_ClientLogsInAndGetsReplies()
+    public async Task ClientLogsInAndGetsReplies()
     {
         int port = Net.FreePort(), failures = 0;
         using var server = Serve(port);
@@ -38,7 +38,7 @@ public class SourceTests
     }
 
     [Fact]
-    public async Task R1_ClientStopsWaitingForRepliesThatDoNotCome()
+    public async Task ClientStopsWaitingForRepliesThatDoNotCome()
     {
         // a port that takes connections but never answers, and a server that answers no command
         var silent = new TcpListener(IPAddress.Loopback, 0);
@@ -85,7 +85,7 @@ public class SourceTests
     }
 
     [Fact]
-    public void R2_PacketEncodesAndParses()
+    public void PacketEncodesAndParses()
     {
         var bytes = new SourceRconPacket(Auth, "pw") { ID = 7 }.GetBytes();
         // size, ID, type, body, two null bytes; the size leaves itself out
