@@ -15,7 +15,7 @@ namespace RCONPlugin
         /// One HttpClient is shared by every AMPAPI instance. Each constructor clears and re-adds
         /// its default headers, which changes them for all instances.
         /// </summary>
-        private static readonly HttpClient ampWCL = new HttpClient();
+        private static readonly HttpClient apiClient = new HttpClient();
 
         public AMPAPI(Uri RemoteUri)
         {
@@ -23,9 +23,9 @@ namespace RCONPlugin
             Core = new API_Core(this);
 
             // Instantiate the AMP API request object.
-            ampWCL.DefaultRequestHeaders.Clear();
-            ampWCL.DefaultRequestHeaders.Add("Accept", "application/json");
-            ampWCL.DefaultRequestHeaders.Add("User-Agent", "CCL/AMPAPI");
+            apiClient.DefaultRequestHeaders.Clear();
+            apiClient.DefaultRequestHeaders.Add("Accept", "application/json");
+            apiClient.DefaultRequestHeaders.Add("User-Agent", "CCL/AMPAPI");
         }
 
         // Property used to hold the remote URI base
@@ -54,7 +54,7 @@ namespace RCONPlugin
             {
                 // The status code is not checked, so whatever body comes back is parsed as a JSON
                 // object. StringContent sends it as UTF-8 text/plain.
-                using (HttpResponseMessage response = await ampWCL.PostAsync(requestUrl, new StringContent(requestParameters.ToString())).ConfigureAwait(false))
+                using (HttpResponseMessage response = await apiClient.PostAsync(requestUrl, new StringContent(requestParameters.ToString())).ConfigureAwait(false))
                 using (Stream responseStream = await response.Content.ReadAsStreamAsync().ConfigureAwait(false))
                 using (StreamReader sReader = new StreamReader(responseStream))
                 using (JsonTextReader jReader = new JsonTextReader(sReader))

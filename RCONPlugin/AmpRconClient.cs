@@ -35,7 +35,7 @@ namespace RCONPlugin
         /// </summary>
         public bool Connected
         {
-            get { return WebSocketClient?.State == System.Net.WebSockets.WebSocketState.Open; }
+            get { return WebSocketClient?.State == WebSocketState.Open; }
         }
 
         private bool Disconnecting = false;
@@ -158,7 +158,7 @@ namespace RCONPlugin
             // The loop ends only when the socket leaves Open. After that, RConDisconnected is
             // raised once from here.
             var Received = new List<byte>();
-            while (WebSocketClient.State == System.Net.WebSockets.WebSocketState.Open)
+            while (WebSocketClient.State == WebSocketState.Open)
             {
                 // Each read takes up to 65535 bytes. Reads are gathered until one ends the message,
                 // which is then decoded whole.

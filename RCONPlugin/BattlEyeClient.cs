@@ -4,7 +4,6 @@ using System.Net.Sockets;
 using ModuleShared;
 using System.Threading.Tasks;
 using System.Threading;
-using RCONPlugin;
 
 namespace RCONPlugin
 {

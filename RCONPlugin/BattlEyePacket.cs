@@ -3,7 +3,6 @@ using System.Buffers.Binary;
 using System.IO;
 using System.Text;
 using ModuleShared;
-using RCONPlugin;
 
 namespace RCONPlugin
 {
@@ -62,9 +61,7 @@ namespace RCONPlugin
         /// </summary>
         public BattlEyePacket()
         {
-            var id = LastPacketID;
-            LastPacketID++;
-            ID = id;
+            ID = LastPacketID++;
         }
 
         public static void ResetID()
@@ -88,7 +85,6 @@ namespace RCONPlugin
             // ASCII encoding turns any non-ASCII character into '?'.
             var data = Body == null ? Array.Empty<byte>() : Encoding.ASCII.GetBytes(Body);
             var ms = new MemoryStream();
-            uint checksum;
             long size;
             byte[] buffer;
 
@@ -134,7 +130,7 @@ namespace RCONPlugin
             // Example: command "players" gives 3 + 7 = 10 body bytes and a 16-byte payload.
             var payload = new byte[size + 6];
             // The checksum covers only the bytes from 0xFF onward, not the 'B','E' header.
-            checksum = CRC32.Compute(buffer, 0, (int)size);
+            uint checksum = CRC32.Compute(buffer, 0, (int)size);
 
             // Now write the actual 6 byte BE header, which consists
             // of 2 static 'B', 'E' bytes, the 4 byte CRC32 checksum of the
@@ -207,29 +203,18 @@ namespace RCONPlugin
                         {
                             return false;
                         }
-                        var pID1 = reader.ReadByte();
-
-                        var data1 = reader.ReadBytes(data.Length - (int)reader.BaseStream.Position);
-                        var message1 = Encoding.ASCII.GetString(data1);
-
                         result.Type = PacketType.CommandSend;
-                        result.ID = pID1;
-                        result.Body = message1;
+                        result.ID = reader.ReadByte();
+                        result.Body = Encoding.ASCII.GetString(reader.ReadBytes(data.Length - (int)reader.BaseStream.Position));
                         break;
                     case 0x02: // Server Message (S->C)
                         if (data.Length < 9)
                         {
                             return false;
                         }
-                        var pID2 = reader.ReadByte();
-
                         result.Type = PacketType.Message;
-                        result.ID = pID2;
-
-                        var data2 = reader.ReadBytes(data.Length - (int)reader.BaseStream.Position);
-                        var message2 = Encoding.ASCII.GetString(data2);
-
-                        result.Body = message2;
+                        result.ID = reader.ReadByte();
+                        result.Body = Encoding.ASCII.GetString(reader.ReadBytes(data.Length - (int)reader.BaseStream.Position));
                         break;
                 }
             }

@@ -573,8 +573,7 @@ public sealed class SourceRconClient : IRconClient, IDisposable
 
             // Waits for a packet with a matching ID for as long as the stream's read timeout; a
             // timeout or a Disconnect ends the wait, and the catch below returns null.
-            SourceRconPacket response = await tcs.Task.WaitAsync(ReplyTimeout, internalToken);
-            return response;
+            return await tcs.Task.WaitAsync(ReplyTimeout, internalToken);
         }
         catch (OperationCanceledException)
         {
@@ -632,8 +631,7 @@ public sealed class SourceRconClient : IRconClient, IDisposable
 
             await SendPacket(data);
 
-            SourceRconPacket response = await tcs.Task.WaitAsync(ReplyTimeout, internalToken);
-            return response;
+            return await tcs.Task.WaitAsync(ReplyTimeout, internalToken);
         }
         catch (OperationCanceledException)
         {

@@ -228,7 +228,7 @@ namespace RCONPlugin
                 AuthenticationSuccess?.Invoke(this, new SessionEventArgs(session));
             }
             else {
-                session.AuthAttempts = session.AuthAttempts + 1;
+                session.AuthAttempts++;
                 //Send preflight data necessary for logging into the server.  As gacked from Source
                 session.SendPacket(new SourceRconPacket() { Type = SourceRconPacket.PacketType.Response_Value, ID = -1, Body = "" });
                 AuthenticationFailure?.Invoke(this, new SessionEventArgs(session));
