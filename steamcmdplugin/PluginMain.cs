@@ -23,16 +23,16 @@ namespace steamcmdplugin {
 		private readonly IAMPInstanceInfo info;
 		private readonly SteamCMDSettings settings;
 
-		private Steamcmdhelper plugin;
+		private Steamcmdhelper helper;
 
 		public override void Init(out WebMethodsBase APIMethods) {
 			// Init must run before CheckForUpdates or Dispose, since both use this helper and it
 			// is only created here.
-			plugin = new Steamcmdhelper(platform, info, tasks, logger, messages, settings);
+			helper = new Steamcmdhelper(platform, info, tasks, logger, messages, settings);
 			// Apps are loaded before the helper is handed to the web methods and feature manager.
-			plugin.LoadApps(info.IsShared);
-			APIMethods = new WebMethods(tasks, logger, plugin);
-			features.RegisterFeature(plugin);
+			helper.LoadApps(info.IsShared);
+			APIMethods = new WebMethods(tasks, logger, helper);
+			features.RegisterFeature(helper);
 		}
 
 		[ScheduleableTask("Check for available updates via SteamCMD")]
@@ -41,7 +41,7 @@ namespace steamcmdplugin {
 
 				// Exactly one of the two events is raised per successful check, so scheduled
 				// triggers can react to either outcome.
-				if (await plugin.CheckForUpdates()) {
+				if (await helper.CheckForUpdates()) {
 					this.UpdateAvailable?.Invoke(this, EventArgs.Empty);
 				} else {
 					this.UpdateNotAvailable?.Invoke(this, EventArgs.Empty);
@@ -64,7 +64,7 @@ namespace steamcmdplugin {
 		public override bool HasFrontendContent => true;
 
 		public void Dispose() {
-			plugin.Dispose();
+			helper.Dispose();
 		}
 	}
 }

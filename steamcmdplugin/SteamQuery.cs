@@ -99,7 +99,7 @@ namespace steamcmdplugin {
 		/// Four 0xFF bytes then 0x49, the A2S_INFO reply type; TryParse rejects anything not
 		/// starting with these five bytes.
 		/// </summary>
-		public static readonly byte[] packetHeader = new[] { (byte)255, (byte)255, (byte)255, (byte)255, (byte)73 };
+		public static readonly byte[] packetHeader = new byte[] { 0xff, 0xff, 0xff, 0xff, 0x49 };
 
 		public byte ProtocolVersion { get; set; }
 		public string ServerName { get; set; }
@@ -270,7 +270,6 @@ namespace steamcmdplugin {
 					using var ms = new MemoryStream(data.Buffer);
 
 					using var reader = new BinaryReader(ms);
-					using var textreader = new StreamReader(ms, Encoding.UTF8);
 
 					// Strip -1
 					reader.ReadBytes(4);
@@ -280,7 +279,7 @@ namespace steamcmdplugin {
 						case 0x54:
 							ProcessA2S_INFO(data, reader);
 							break;
-						case (byte)0x69:
+						case 0x69:
 							ProcessA2S_PING(data);
 							break;
 
@@ -416,7 +415,7 @@ namespace steamcmdplugin {
 		private async Task WaitForPackets(CancellationToken token) {
 			while (!token.IsCancellationRequested) {
 				try {
-					var data = await client.ReceiveAsync(token);
+					await client.ReceiveAsync(token);
 					UDPPacketReceived?.Invoke(this, EventArgs.Empty);
 				} catch {
 

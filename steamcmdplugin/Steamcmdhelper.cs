@@ -88,7 +88,7 @@ namespace steamcmdplugin
 
 
         private RunningTask? UpdateTask;
-        private static readonly SemaphoreSlim semaphoreSlim = new SemaphoreSlim(1, 1);
+        private static readonly SemaphoreSlim updateSemaphore = new SemaphoreSlim(1, 1);
 
         // ReSharper disable InconsistentNaming
         // ReSharper disable UnusedMember.Local
@@ -185,11 +185,10 @@ namespace steamcmdplugin
         }
         internal void LoadApps(bool isShared)
         {
-            string location = AppsFile;
             if (!File.Exists(AppsFile))
                 throw new FileNotFoundException("Apps definition file is missing.");   
             
-            string appDefinitions = File.ReadAllText(location);
+            string appDefinitions = File.ReadAllText(AppsFile);
             AllApps = JsonConvert.DeserializeObject<List<AppInfo>>(appDefinitions)!;
         }
         
@@ -364,7 +363,7 @@ namespace steamcmdplugin
                     downloadSpeed = $"{bytesPerSecond.GetFriendlyFileSize()}/sec";
                 // Fractional seconds are truncated. Only the seconds argument is used, so a large
                 // value still normalises into hours and minutes.
-                TimeSpan remaining = new(0, 0, (int)(secondsRemaining));
+                TimeSpan remaining = new(0, 0, (int)secondsRemaining);
                 UpdateTask.Speed = $"{Stage} : {totalSizeFriendly}@{downloadSpeed} ETA {remaining}";
                 UpdateTask.IsIndeterminate = false;
                 UpdateTask.ProgressPercent = Percentage;
@@ -377,7 +376,7 @@ namespace steamcmdplugin
         #region prepare script
         private List<string> GenerateSteamCMDScript(string betaTag = "", IEnumerable<string>? WorkshopItemIDs = null)
         {
-            var app = CurrentApp ?? throw new InvalidOperationException("CurrentApp is not set!");;
+            var app = CurrentApp ?? throw new InvalidOperationException("CurrentApp is not set!");
             if (string.IsNullOrWhiteSpace(Username))
             {                   
                 Username = "anonymous";
@@ -417,7 +416,7 @@ namespace steamcmdplugin
                 // installed without the mod.
                 if (app.ID == 90)
                 {
-                    ret.Add($"app_set_config {"90"} mod {app.ModName}");
+                    ret.Add($"app_set_config 90 mod {app.ModName}");
                 }
 
                 string betaFlag = string.IsNullOrWhiteSpace(betaTag) ? string.Empty : " -beta " + betaTag;
@@ -638,7 +637,7 @@ namespace steamcmdplugin
 
             // This is a quick non-blocking rejection when the semaphore is shared across all
             // instances. A race between the check and WaitAsync can still make a caller wait.
-            if(semaphoreSlim.CurrentCount == 0)
+            if(updateSemaphore.CurrentCount == 0)
             {
                 return ActionResult.FailureReason("An update is currently in progress");
             }
@@ -649,7 +648,7 @@ namespace steamcmdplugin
 
             // The static semaphore serialises runs across every helper instance, because they
             // share the same script file name pattern.
-            await semaphoreSlim.WaitAsync();
+            await updateSemaphore.WaitAsync();
 
             // Reset per run, so a state reported by "Error! App ..." in an earlier run is not
             // carried over.
@@ -694,9 +693,9 @@ namespace steamcmdplugin
             catch (Exception e)
             {
                 Logger.WriteException(e);
-                if (semaphoreSlim.CurrentCount == 0)
+                if (updateSemaphore.CurrentCount == 0)
                 {
-                    semaphoreSlim.Release();
+                    updateSemaphore.Release();
                 }
                 return ActionResult.FailureReason($"Couldn't run steamcmd to update application: {e.Message}");
             }
@@ -712,9 +711,9 @@ namespace steamcmdplugin
             {
                 File.Delete(scriptFile);
                 Logger.WriteException(e);
-                if (semaphoreSlim.CurrentCount == 0)
+                if (updateSemaphore.CurrentCount == 0)
                 {
-                    semaphoreSlim.Release();
+                    updateSemaphore.Release();
                 }
                 return ActionResult.FailureReason("Unable to read output from srcds process, update progress will not be available.");
             }
@@ -748,9 +747,9 @@ namespace steamcmdplugin
 
                 // The count is checked before Release, so Release never goes past the limit of 1,
                 // which would throw SemaphoreFullException.
-                if (semaphoreSlim.CurrentCount == 0)
+                if (updateSemaphore.CurrentCount == 0)
                 {
-                    semaphoreSlim.Release();
+                    updateSemaphore.Release();
                 }
             }
             if (ExitState == SteamUpdateState.Success)
@@ -798,12 +797,10 @@ namespace steamcmdplugin
 
             foreach (var folder in workshopFolders)
             {
-                string folderPath = folder;
-
-                if (!Directory.Exists(folderPath))
+                if (!Directory.Exists(folder))
                 {
-                    Logger.Info($"Removing deleted workshop item {folder} from {folderPath}");
-                    Directory.Delete(folderPath);
+                    Logger.Info($"Removing deleted workshop item {folder} from {folder}");
+                    Directory.Delete(folder);
                 }
             }
 
@@ -1020,10 +1017,10 @@ namespace steamcmdplugin
         public async Task<JObject?> GetAppManifestData()
         {
             if (CurrentApp == null) throw new InvalidOperationException("CurrentApp hasn't been set!");
-            using HttpClient wc = new HttpClient();
+            using HttpClient client = new HttpClient();
             var SteamCMDAPI = $"{SteamCMDAPIURI}{CurrentApp.ID}";
-            wc.DefaultRequestHeaders.Clear();
-            wc.DefaultRequestHeaders.Add("user-agent", "CaldaNix-AMP-SteamCMDPlugin");
+            client.DefaultRequestHeaders.Clear();
+            client.DefaultRequestHeaders.Add("user-agent", "CaldaNix-AMP-SteamCMDPlugin");
             string? result = null;
             JObject? info = null;
             // Up to 3 attempts, 1 s apart. The delay also runs after the final failure, so a full
@@ -1032,7 +1029,7 @@ namespace steamcmdplugin
             {
                 try
                 {
-                    result = await wc.GetStringAsync(SteamCMDAPI).ConfigureAwait(false);
+                    result = await client.GetStringAsync(SteamCMDAPI).ConfigureAwait(false);
                     Logger.Debug("Got response from {0} - {1}", SteamCMDAPI, result);
                     info = JsonConvert.DeserializeObject<JObject>(result);
                     // If the body has no "status", the cast yields null and the attempt is treated

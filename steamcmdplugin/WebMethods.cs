@@ -7,14 +7,14 @@ namespace steamcmdplugin {
 	class WebMethods : WebMethodsBase, IDisposable {
 		private readonly IRunningTasksManager taskMgr;
 		private readonly ILogger log;
-		private readonly Steamcmdhelper app;
+		private readonly Steamcmdhelper helper;
 		private readonly WorkshopBrowserProxy proxy = new WorkshopBrowserProxy();
 
 
-		public WebMethods(IRunningTasksManager taskMgr, ILogger log, Steamcmdhelper app) {
+		public WebMethods(IRunningTasksManager taskMgr, ILogger log, Steamcmdhelper helper) {
 			this.taskMgr = taskMgr;
 			this.log = log;
-			this.app = app;
+			this.helper = helper;
 		}
 
 		/// <summary>
@@ -24,20 +24,20 @@ namespace steamcmdplugin {
 		[RequiresPermissions(new string[] { "Core.AppManagement.UpdateApplication" })]
 		public void SteamUsernamePassword(string username, string password) {
 			// Values are stored as given, without checks for empty or null input.
-			app.Username = username;
-			app.Password = password;
+			helper.Username = username;
+			helper.Password = password;
 		}
 
 		[JSONMethod]
 		[RequiresPermissions(new string[] { "Core.AppManagement.UpdateApplication" })]
 		public void SteamGuardCode(string code) {
-			app.SendSteamGuardCode(code);
+			helper.SendSteamGuardCode(code);
 		}
 
 		[JSONMethod]
 		[RequiresPermissions(new string[] { "Core.AppManagement.UpdateApplication" })]
 		public void CancelSteamGuard() {
-			app.CancelSteamGuard();
+			helper.CancelSteamGuard();
 		}
 
 		[JSONMethod]
