@@ -213,13 +213,12 @@ namespace FileManagerPlugin
                 return false;
             }
 
-            var vdsDir = vdsRoot;
             FileOrPath = string.Join(Path.DirectorySeparatorChar.ToString(), parts.Skip(1));
 
-            var Info = new FileInfo(Path.Combine(vdsDir.FullName, FileOrPath));
+            var Info = new FileInfo(Path.Combine(vdsRoot.FullName, FileOrPath));
             // The resolved path must stay inside the virtual directory's own root. Being inside
             // some other virtual directory is not enough here.
-            return IsWithinDirectory(Info.FullName, vdsDir.FullName);
+            return IsWithinDirectory(Info.FullName, vdsRoot.FullName);
         }
 
         #endregion
@@ -364,10 +363,7 @@ namespace FileManagerPlugin
                 return ActionResult.FailureReason(
                     "An archive with the same name as this directory already exists. You need to move, rename or delete it before creating a new one.");
 
-            string taskName = "Creating Archive";
-            string taskData = zipFile.Name;
-
-            var task = _tasks.CreateTask(taskName, taskData);
+            var task = _tasks.CreateTask("Creating Archive", zipFile.Name);
             task.ProgressPercent = 0;
 
             var fullDir = GetDirectory(PathToArchive);
@@ -644,7 +640,7 @@ namespace FileManagerPlugin
         {
             // Both slash styles are normalised to the platform separator before the path is
             // checked or split, so client paths work the same on every host.
-            Dir = ForwardAndBackslashes().Replace(Dir, Path.DirectorySeparatorChar.ToString() ?? "");
+            Dir = ForwardAndBackslashes().Replace(Dir, Path.DirectorySeparatorChar.ToString());
 
             // Only an empty or blank path, or one of separators alone, counts as the root request,
             // and only that request lists the virtual directories.

@@ -232,7 +232,7 @@ namespace MinecraftModule
                
                 // Strips heap sizes (e.g. "-Xmx4G "), any "-jar x.jar", "nogui" and "java ",
                 // case-insensitively. For example, "java -Xms1G -Dfoo" becomes "-Dfoo".
-                string? customOpts = Settings.Java.CustomOpts ?? "";
+                string customOpts = Settings.Java.CustomOpts ?? "";
                 var pattern = "-Xm[sx]\\d+[mg]\\s?|\\s?-jar .+?\\.jar ?|nogui|java\\s";
                 customOpts = StringExtensions.RegexReplace(customOpts, pattern, "", RegexOptions.IgnoreCase);
                 // Only writing back when the value changed stops the re-raised event from looping
